@@ -1,0 +1,336 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using JalriTec.Theme;
+using JalriTec.Core;
+using JalriTec.Core.Peers;
+
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.Input.Platform;
+using Avalonia.Metadata;
+using Avalonia.Controls.Primitives;
+
+namespace JalriTec.Views;
+
+public partial class MainWindow : Window
+{
+    private readonly AppHost _host;
+    private bool _loading;
+    private bool _quitting;
+
+    private readonly TextBlock PhoneName, StateText, BatteryText, NetworkText, ActivityText,
+        HotspotLabel, RssiText, BluetoothText, NoPhones, PairStatus, UpdateLine,
+        VersionText, LastLinkText, PhoneFilesStatus, PhoneFilesHint;
+    private readonly ViseBadge StateDot;
+    private readonly Button MirrorButton, SmsButton, CallsButton, FileButton,
+        HotspotButton, ConnectButton, ManualAddressSave, PairButton, UsbButton,
+        QuitButton, LinkButton, LastLinkButton, PhoneFilesRefresh;
+    private readonly Button WebcamButton;
+    private readonly TextBlock WebcamLabel;
+    private readonly ToggleSwitch AutoConnectSwitch, ClipboardSwitch, NotifySwitch,
+        SmsNotifySwitch, AutostartSwitch, UnlockSwitch, ClipImagesSwitch, HandoffSwitch;
+    private readonly StackPanel PhoneFilesSection;
+    private readonly WrapPanel PhoneFilesPanel;
+    private readonly Grid LastLinkRow;
+    private readonly TextBox ManualAddressBox, AddressBox, CodeBox;
+    private readonly Slider RssiSlider;
+    private readonly StackPanel PhoneList, UnlockPanel;
+    private readonly Border DropOverlay;
+    private readonly Grid ActivityRow;
+
+    private PointerPressedEventArgs? _pressArgs;
+    private Point _pressPos;
+    private PhoneFilesManager.Item _pressItem;
+
+    /// <summary>
+    /// The parameterless constructor uses AppHost.Current, so that host must exist before this
+    /// window is created this way.
+    /// </summary>
+    public MainWindow() : this(AppHost.Current) { }
+
+    private readonly Dictionary<PhoneFilesManager.Item, (Border Tile, TextBlock Preview)> _tiles = new();
+
+    public MainWindow(AppHost host)
+    {
+        _host = host;
+        AvaloniaXamlLoader.Load(this);
+        PhoneName = this.F<TextBlock>("PhoneName"); StateText = this.F<TextBlock>("StateText");
+        BatteryText = this.F<TextBlock>("BatteryText"); NetworkText = this.F<TextBlock>("NetworkText");
+        ActivityText = this.F<TextBlock>("ActivityText");
+        HotspotLabel = this.F<TextBlock>("HotspotLabel"); RssiText = this.F<TextBlock>("RssiText");
+        BluetoothText = this.F<TextBlock>("BluetoothText"); NoPhones = this.F<TextBlock>("NoPhones");
+        PairStatus = this.F<TextBlock>("PairStatus"); UpdateLine = this.F<TextBlock>("UpdateLine");
+        VersionText = this.F<TextBlock>("VersionText");
+        StateDot = this.F<ViseBadge>("StateDot");
+        MirrorButton = this.F<Button>("MirrorButton"); SmsButton = this.F<Button>("SmsButton");
+        CallsButton = this.F<Button>("CallsButton"); FileButton = this.F<Button>("FileButton");
+        HotspotButton = this.F<Button>("HotspotButton"); ConnectButton = this.F<Button>("ConnectButton");
+        ManualAddressSave = this.F<Button>("ManualAddressSave"); PairButton = this.F<Button>("PairButton"); UsbButton = this.F<Button>("UsbButton");
+        QuitButton = this.F<Button>("QuitButton");
+        AutoConnectSwitch = this.F<ToggleSwitch>("AutoConnectSwitch"); ClipboardSwitch = this.F<ToggleSwitch>("ClipboardSwitch");
+        NotifySwitch = this.F<ToggleSwitch>("NotifySwitch"); SmsNotifySwitch = this.F<ToggleSwitch>("SmsNotifySwitch");
+        AutostartSwitch = this.F<ToggleSwitch>("AutostartSwitch"); UnlockSwitch = this.F<ToggleSwitch>("UnlockSwitch");
+        ManualAddressBox = this.F<TextBox>("ManualAddressBox"); AddressBox = this.F<TextBox>("AddressBox"); CodeBox = this.F<TextBox>("CodeBox");
+        RssiSlider = this.F<Slider>("RssiSlider");
+        PhoneList = this.F<StackPanel>("PhoneList"); UnlockPanel = this.F<StackPanel>("UnlockPanel");
+        DropOverlay = this.F<Border>("DropOverlay");
+        ActivityRow = this.F<Grid>("ActivityRow");
+        LastLinkText = this.F<TextBlock>("LastLinkText");
+        PhoneFilesStatus = this.F<TextBlock>("PhoneFilesStatus");
+        PhoneFilesHint = this.F<TextBlock>("PhoneFilesHint");
+        LinkButton = this.F<Button>("LinkButton");
+        LastLinkButton = this.F<Button>("LastLinkButton");
+        PhoneFilesRefresh = this.F<Button>("PhoneFilesRefresh");
+        WebcamButton = this.F<Button>("WebcamButton");
+        WebcamLabel = this.F<TextBlock>("WebcamLabel");
+        ClipImagesSwitch = this.F<ToggleSwitch>("ClipImagesSwitch");
+        HandoffSwitch = this.F<ToggleSwitch>("HandoffSwitch");
+        PhoneFilesSection = this.F<StackPanel>("PhoneFilesSection");
+        PhoneFilesPanel = this.F<WrapPanel>("PhoneFilesPanel");
+        LastLinkRow = this.F<Grid>("LastLinkRow");
+
+        VersionText.Text = "JalriTec " + AppInfo.Version + " · " + (OperatingSystem.IsWindows() ? "Windows" : "Linux");
+        // LoadSettings runs before Wire, so filling the controls from the settings does not fire
+        // the change handlers and write the values back.
+        LoadSettings();
+        Wire();
+        _host.Changed += Refresh;
+        // Peer changes are posted to the UI thread, so RenderPhones only touches the controls from
+        // there.
+        _host.Peers.Changed += () => Dispatcher.UIThread.Post(RenderPhones);
+        _host.PhoneFiles.Changed += RenderPhoneFiles;
+        // Every activation asks for a refresh with 20 seconds; the refresh button below passes
+        // TimeSpan.Zero instead.
+        Activated += (_, _) => _host.PhoneFiles.RefreshAsync(this, TimeSpan.FromSeconds(20));
+        // The first render runs after all subscriptions, so the window starts from the current
+        // state.
+        RenderPhones();
+        Refresh();
+    }
+
+    private void LoadSettings()
+    {
+        // While this is set, Save ignores switch and slider changes, so values read from the
+        // settings are not stored again.
+        _loading = true;
+        var s = _host.Settings.Value;
+        AutoConnectSwitch.IsChecked = s.AutoConnect;
+        ClipboardSwitch.IsChecked = s.ClipboardSync;
+        ClipImagesSwitch.IsChecked = s.ClipboardImages;
+        // The image switch keeps its value but can only be changed while clipboard sync is on.
+        ClipImagesSwitch.IsEnabled = s.ClipboardSync;
+        HandoffSwitch.IsChecked = s.HandoffOpenDirectly;
+        NotifySwitch.IsChecked = s.Notifications;
+        SmsNotifySwitch.IsChecked = s.SmsNotifications;
+        AutostartSwitch.IsVisible = _host.Platform.Autostart.Supported;
+        AutostartSwitch.IsChecked = _host.Platform.Autostart.Enabled;
+        ManualAddressBox.Text = s.ManualAddress;
+        UnlockPanel.IsVisible = _host.Unlock != null;
+        UnlockSwitch.IsChecked = s.UnlockEnabled;
+        RssiSlider.Value = s.UnlockRssi;
+        RssiText.Text = $"{s.UnlockRssi} dBm";
+        _loading = false;
+    }
+
+    private void Wire()
+    {
+        MirrorButton.Click += (_, _) => _host.ShowMirror();
+        WebcamButton.Click += (_, _) => _host.ShowWebcam();
+        SmsButton.Click += (_, _) => _host.ShowSms();
+        CallsButton.Click += (_, _) => _host.ShowCalls();
+        FileButton.Click += async (_, _) => await _host.PickAndSendFilesAsync(this);
+        HotspotButton.Click += async (_, _) => await _host.ToggleHotspotAsync();
+        ConnectButton.Click += (_, _) =>
+        {
+            // With a session the button pauses the connection; without one it starts a
+            // user-initiated attempt.
+            if (_host.Session != null) _host.Connection.Pause();
+            else _host.Connection.Kick(userInitiated: true);
+        };
+        QuitButton.Click += (_, _) => Quit();
+
+        // Kicking the connection lets a change to auto-connect take effect at once.
+        AutoConnectSwitch.IsCheckedChanged += (_, _) => Save(s => s.AutoConnect = AutoConnectSwitch.IsChecked == true, kick: true);
+        ClipboardSwitch.IsCheckedChanged += (_, _) =>
+        {
+            Save(s => s.ClipboardSync = ClipboardSwitch.IsChecked == true);
+            ClipImagesSwitch.IsEnabled = ClipboardSwitch.IsChecked == true;
+        };
+        ClipImagesSwitch.IsCheckedChanged += (_, _) => Save(s => s.ClipboardImages = ClipImagesSwitch.IsChecked == true);
+        HandoffSwitch.IsCheckedChanged += (_, _) => Save(s => s.HandoffOpenDirectly = HandoffSwitch.IsChecked == true);
+        LinkButton.Click += async (_, _) => await _host.ShowOpenOnPhoneAsync();
+        LastLinkButton.Click += (_, _) =>
+        {
+            var h = _host.LastPhoneLink;
+            if (h != null) _host.Platform.OpenUrl(h.Url);
+        };
+        PhoneFilesRefresh.Click += async (_, _) => await _host.PhoneFiles.RefreshAsync(this, TimeSpan.Zero);
+        NotifySwitch.IsCheckedChanged += (_, _) => Save(s => s.Notifications = NotifySwitch.IsChecked == true);
+        SmsNotifySwitch.IsCheckedChanged += (_, _) => Save(s => s.SmsNotifications = SmsNotifySwitch.IsChecked == true);
+        AutostartSwitch.IsCheckedChanged += (_, _) =>
+        {
+            // This handler bypasses Save, so it checks _loading itself before changing the
+            // platform autostart.
+            if (!_loading) _host.Platform.Autostart.Enabled = AutostartSwitch.IsChecked == true;
+        };
+        UnlockSwitch.IsCheckedChanged += (_, _) => Save(s => s.UnlockEnabled = UnlockSwitch.IsChecked == true);
+        RssiSlider.PropertyChanged += (_, e) =>
+        {
+            // PropertyChanged fires for every slider property; only the value matters here.
+            if (e.Property != RangeBase.ValueProperty) return;
+            // The slider value is rounded to whole dBm, e.g. -67.4 becomes -67. Each change while
+            // dragging is saved.
+            int v = (int)Math.Round(RssiSlider.Value);
+            RssiText.Text = $"{v} dBm";
+            Save(s => s.UnlockRssi = v);
+        };
+
+        ManualAddressSave.Click += (_, _) => SaveManualAddress();
+        ManualAddressBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) SaveManualAddress(); };
+
+        PairButton.Click += async (_, _) => await PairAsync(AddressBox.Text ?? "");
+        UsbButton.Click += async (_, _) => await UsbAsync();
+        CodeBox.KeyDown += async (_, e) => { if (e.Key == Key.Enter) await PairAsync(AddressBox.Text ?? ""); };
+
+        // Only drag events that are not already handled reach the window, directly or by bubbling.
+        AddHandler(DragDrop.DragOverEvent, OnDragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
+        AddHandler(DragDrop.DragLeaveEvent, (_, _) => DropOverlay.IsVisible = false, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
+        AddHandler(DragDrop.DropEvent, OnDrop, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: false);
+    }
+
+    private void Save(Action<Settings> change, bool kick = false)
+    {
+        if (_loading) return;
+        _host.Settings.Update(change);
+        if (kick) _host.Connection.Kick(false);
+    }
+
+    private void SaveManualAddress()
+    {
+        string text = (ManualAddressBox.Text ?? "").Trim();
+        // Empty text is allowed and removes the fixed address. Other text must parse to a host, or
+        // nothing is saved.
+        if (text.Length > 0 && ConnectionManager.ParseAddress(text).Host == null)
+        {
+            _host.SetActivity("Adresse ungültig."); return;
+        }
+        Save(s => s.ManualAddress = text, kick: true);
+        _host.SetActivity(text.Length > 0 ? "Feste Adresse " + text + " gespeichert." : "Feste Adresse entfernt.");
+    }
+
+    // ------------------------------------------------------- Zustand → Ansicht
+    private void Refresh()
+    {
+        var connection = _host.Connection;
+        var session = _host.Session;
+        Phone p = _host.Peers.Primary();
+
+        PhoneName.Text = session?.DisplayName ?? p?.Name ?? "Kein Handy gekoppelt";
+
+        // Connected without a session falls through to the last case. Searching shows "Suche …"
+        // only when StateText is empty.
+        var (dot, text) = connection.State switch
+        {
+            LinkState.Connected when session != null => (Brush("Ok"), "Verbunden · " + connection.CurrentAddress),
+            LinkState.Searching => (Brush("Warn"), connection.StateText.Length > 0 ? connection.StateText : "Suche …"),
+            LinkState.Paused => (Brush("Warn"), connection.StateText),
+            LinkState.Error => (Brush("Danger"), connection.StateText),
+            LinkState.Idle => (Brush("Dim"), "Unten ein Handy koppeln."),
+            _ => (Brush("Dim"), connection.StateText.Length > 0 ? connection.StateText : "Getrennt"),
+        };
+        StateDot.Fill = dot;
+        StateText.Text = text;
+        ToolTip.SetTip(StateText, text);  // der lange Text wird abgeschnitten — ganz als QuickInfo
+
+        var status = session?.Status;
+        if (status != null)
+        {
+            BatteryText.Text = (status.Charging ? "⚡" : "") + status.Battery + " %";
+            // Red only at 15 % or below and not charging, e.g. 15 % turns red and 16 % does not.
+            BatteryText.Foreground = status.Battery <= 15 && !status.Charging ? Brush("Danger") : Brush("Text");
+            // An unknown network value gives an empty name, so the text then starts with the
+            // separator.
+            NetworkText.Text = (status.Network switch { "wifi" => "WLAN", "mobile" => "Mobilfunk", "none" => "kein Netz", _ => "" })
+                + (status.Unlocked ? " · entsperrt" : " · gesperrt");
+        }
+        else { BatteryText.Text = ""; NetworkText.Text = ""; }
+
+        bool online = session != null;
+        // With a paired phone, mirroring stays available while offline unless the connection is
+        // searching, in error or idle with auto-connect on.
+        MirrorButton.IsEnabled = p != null && (online || connection.State == LinkState.Paused || !_host.Settings.Value.AutoConnect || connection.State == LinkState.Disconnected);
+        // The null-forgiving operator holds because online is only true when session is not null.
+        SmsButton.IsEnabled = online && session!.Has("sms");
+        CallsButton.IsEnabled = online && session!.Has("calls");
+        FileButton.IsEnabled = online;
+        // Disconnecting a joined hotspot works without a session; the button is locked while a
+        // hotspot operation is busy.
+        HotspotButton.IsEnabled = !_host.HotspotBusy && (_host.HotspotConnected || (online && session!.Has("hotspot")));
+        LinkButton.IsEnabled = online && session!.Has("handoff");
+        // An active webcam can be stopped without a session; starting it needs the phone's webcam
+        // capability.
+        WebcamButton.IsEnabled = _host.Webcam.Supported && (_host.Webcam.Active || (online && session!.Has("webcam")));
+        WebcamLabel.Text = !_host.Webcam.Supported ? "Webcam · bald" : _host.Webcam.Active ? "Webcam an" : "Webcam";
+        WebcamButton.Classes.Set("on", _host.Webcam.Active);
+        ToolTip.SetTip(WebcamButton, !_host.Webcam.Supported
+            ? "Handy als Webcam – unter Windows bald verfügbar"
+            : (online && !session!.Has("webcam"))
+                ? "Handy als Webcam: am Handy einschalten bzw. ViseOS aktualisieren"
+                : "Handy als Webcam: die Handykamera erscheint am PC als „JalriTec Kamera“");
+
+        var last = _host.LastPhoneLink;
+        if (last != null)
+        {
+            LastLinkRow.IsVisible = true;
+            LastLinkText.Text = "Zuletzt vom Handy: " + (last.Title ?? last.Url);
+            ToolTip.SetTip(LastLinkText, last.Url);
+        }
+        else LastLinkRow.IsVisible = false;
+        RenderPhoneFiles();
+        HotspotLabel.Text = _host.HotspotConnected ? "Hotspot trennen" : "Hotspot";
+        HotspotButton.Classes.Set("on", _host.HotspotConnected);
+        ConnectButton.Content = online ? "Trennen" : "Verbinden";
+        ConnectButton.IsVisible = p != null;
+
+        // Statusfenster: Meldungen beim Verbinden, Fehler, ausgeführte Wünsche — ohne Handy ausblendbar.
+        ActivityText.Text = _host.Activity;
+        // The status row stays visible for a paired phone even when empty, and otherwise only
+        // while there is a message.
+        ActivityRow.IsVisible = p != null || _host.Activity.Length > 0;
+        ToolTip.SetTip(ActivityText, _host.Activity);
+
+        if (_host.Unlock != null)
+        {
+            var prox = _host.Platform.Proximity;
+            // Unlocking also needs keys stored for the connected phone's public key.
+            bool linked = session != null && _host.Peers.GetKeys(session.Phone.PublicKey) != null;
+            BluetoothText.Text = prox == null || !prox.Available
+                ? "Bluetooth: kein eingeschalteter Adapter – Entsperren nur mit Bestätigung am Handy."
+                : session == null
+                    ? "Bluetooth bereit. Handy nicht verbunden."
+                    : !session.Has("presence") || !linked
+                        ? "Das Handy unterstützt das Entsperren noch nicht (ViseOS aktualisieren)."
+                        : "Bluetooth bereit.";
+        }
+    }
+
+    private IBrush Brush(string key)
+    {
+        // A missing resource or one that is not a brush falls back to gray.
+        return this.TryFindResource(key, ActualThemeVariant, out var v) && v is IBrush b ? b : Brushes.Gray;
+    }
+}
