@@ -44,4 +44,15 @@ public sealed record PhoneFile(
 public sealed class PhoneFilesException : Exception
 {
     public string Error { get; }
+
+    public PhoneFilesException(string error) : base(error switch
+    {
+        "closed" => "Nicht verbunden.",
+        "timeout" => "Das Handy hat nicht geantwortet.",
+        "permission" => "Am Handy fehlt die Berechtigung für Dateien.",
+        "disabled" => "Am Handy ist „Dateien vom Handy“ ausgeschaltet.",
+        "locked" => "Das Handy ist gesperrt – bitte entsperren.",
+        "not_found" => "Die Datei gibt es am Handy nicht mehr.",
+        _ => "Fehler am Handy (" + error + ").",
+    }) => Error = error;
 }

@@ -7,16 +7,6 @@ using System.Threading.Channels;
 
 namespace JalriTec.Core;
 
-public sealed class LinkException(int status, string message) : Exception(message)
-{
-    public int Status { get; } = status;
-    /// <summary>
-    /// Only StatusError sets this, so exceptions raised elsewhere carry 0. ConnectAsync's v2
-    /// fallback filter depends on it.
-    /// </summary>
-    public int PhoneVersion { get; init; }
-}
-
 /// <summary>Eine JalriTec-Verbindung vom Desktop aus (HANDSHAKE v3 + PAIR).</summary>
 public sealed class LinkClient : IDisposable
 {

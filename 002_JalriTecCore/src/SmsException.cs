@@ -11,4 +11,6 @@ public sealed class SmsException : Exception
     /// Nullable, so callers must handle a missing error text.
     /// </summary>
     public string? Error { get; }
+
+    public SmsException(string? error, string message) : base(message) => Error = error;
 }
