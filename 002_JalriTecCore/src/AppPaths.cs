@@ -9,6 +9,13 @@ public static class AppPaths
     /// </summary>
     private static bool _downloadsMigrated;
 
+    /// <summary>
+    /// JALRITEC_LOCAL_ADDRESS: leitet USB-Adresse, Gateways und mDNS auf diese eine Adresse um
+    /// (z. B. 127.0.0.1 für das Ersatz-Handy); ungesetzt ändert sich nichts.
+    /// </summary>
+    public static string? LocalAddress =>
+        Environment.GetEnvironmentVariable("JALRITEC_LOCAL_ADDRESS") is { Length: > 0 } a ? a : null;
+
     /// <summary>Einstellungen und Schlüssel.</summary>
     public static string ConfigDir
     {

@@ -22,7 +22,7 @@ public sealed class ConnectionManager : IDisposable
     /// that exception carries.
     /// </summary>
     private const int DefaultPort = 8787;
-    private const string UsbHost = "192.168.42.129";
+    public static readonly string UsbHost = AppPaths.LocalAddress ?? "192.168.42.129";
     private const int StatusClosed = 2;
     private const int StatusDenied = -10;
     private const int StatusOffline = -11;
@@ -267,6 +267,7 @@ public sealed class ConnectionManager : IDisposable
     private static IEnumerable<string> Gateways()
     {
         var list = new List<string>();
+        if (AppPaths.LocalAddress is { } local) { return [local]; }
         try
         {
             foreach (var ni in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())

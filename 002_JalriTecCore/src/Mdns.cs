@@ -15,7 +15,7 @@ namespace JalriTec.Core;
 /// </summary>
 public static class Mdns
 {
-    private static readonly IPEndPoint Group = new(IPAddress.Parse("224.0.0.251"), 5353);
+    private static readonly IPEndPoint Group = new(IPAddress.Parse(AppPaths.LocalAddress ?? "224.0.0.251"), 5353);
     public const int TypeA = 1, TypePtr = 12, TypeTxt = 16, TypeAaaa = 28, TypeSrv = 33;
 
     /// <summary>Fragt einmal per PTR nach `service` und liest die Antworten zurück.</summary>
@@ -27,7 +27,7 @@ public static class Mdns
         try
         {
             sockets.Add(new UdpClient(new IPEndPoint(IPAddress.Any, 0)));     // eigener (für Unicast-Antworten)
-            var shared = TryOpenShared();                                    // geteilt (empfängt Multicast)
+            var shared = AppPaths.LocalAddress is null ? TryOpenShared() : null;                                    // geteilt (empfängt Multicast)
             if (shared is not null) sockets.Add(shared);
 
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
