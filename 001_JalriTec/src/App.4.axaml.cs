@@ -11,6 +11,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
@@ -22,8 +23,23 @@ namespace JalriTec;
 
 public partial class App : Application
 {
+    private static readonly IControlTemplate HudButtonTemplate =
+        new FuncControlTemplate((_, scope) => (Control)XamlClosure_1.Build_82(new TemplateContext(scope)));
+    private static readonly IControlTemplate ToggleSwitchTemplate =
+        new FuncControlTemplate((_, scope) => (Control)XamlClosure_1.Build_83(new TemplateContext(scope)));
+
+    /// <summary>What a builder fills: its root and the template's name scope for the PART_ parts.</summary>
+    private sealed class TemplateContext(INameScope scope) : IServiceProvider
+    {
+        public object? IntermediateRoot { get; set; }
+        public INameScope AvaloniaNameScope { get; } = scope;
+        public object? GetService(Type serviceType) => serviceType == typeof(INameScope) ? AvaloniaNameScope : null;
+    }
+
     private partial class XamlClosure_1
     {
+        private static TemplateContext CreateContext(IServiceProvider serviceProvider) => (TemplateContext)serviceProvider;
+
         /// <summary>
         /// The frame takes its background and border brush from the templated control, so setting
         /// them on the control restyles the frame.

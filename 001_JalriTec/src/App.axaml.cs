@@ -16,8 +16,13 @@ public partial class App : Application
 
     public override void Initialize()
     {
-        AvaloniaXamlLoader.Load(this);
         Palette = Theme.VisePalette.Load();
+        Palette.ApplyTo(this);
+        // The fonts are not palette brushes; a family that is not installed falls back to the default.
+        Resources["Mono"] = new Avalonia.Media.FontFamily("JetBrains Mono, Cascadia Mono, Consolas, DejaVu Sans Mono, monospace");
+        Resources["Display"] = new Avalonia.Media.FontFamily("avares://JalriTec/Assets/Fonts#Space Grotesk, $Default");
+        BuildTheme();
+        // Applied again so the palette also reaches the FluentTheme that BuildTheme adds.
         Palette.ApplyTo(this);
     }
 
@@ -52,7 +57,8 @@ public partial class App : Application
             if (Program.OpenWebcam && _host.Webcam.Supported) _host.ShowWebcam();
             else if (!Program.StartHidden || _host.Peers.Primary() == null) win.Show();
 
-            desktop.ShutdownRequested += (_, _) => _host.Dispose();
+            // Exit follows every shutdown, also Shutdown() from the tray or the Quit button, which skips ShutdownRequested.
+            desktop.Exit += (_, _) => _host.Dispose();
             desktop.Exit += (_, _) => { _tray?.Dispose(); };
         }
         base.OnFrameworkInitializationCompleted();
@@ -107,8 +113,8 @@ public partial class App : Application
             Core.LinkState.Connected when s != null =>
                 $"{s.DisplayName}{(s.Status is { } ph ? $" · {ph.Battery} %{(ph.Charging ? " ⚡" : "")}" : "")}",
             Core.LinkState.Searching => "suche Handy …",
-            Core.LinkState.Unpaired => "kein Handy gekoppelt",
-            Core.LinkState.Outdated => "ViseOS-Update am Handy nötig",
+            Core.LinkState.NoPhone => "kein Handy gekoppelt",
+            Core.LinkState.NeedsUpdate => "ViseOS-Update am Handy nötig",
             _ => "getrennt",
         };
         _tray.ToolTipText = $"JalriTec – {label}";

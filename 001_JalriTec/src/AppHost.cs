@@ -752,6 +752,16 @@ public sealed partial class AppHost : IDisposable
 
     public void ShowCalls(string? number = null) => Calls.ShowWindow(number);
 
+    /// <summary>Öffnet einen Link im Browser des PCs.</summary>
+    public void OpenInBrowser(string? url) { if (url is not null) Platform.OpenUrl(url); }
+
+    /// <summary>Trennen, wenn eine Sitzung steht, sonst jetzt verbinden.</summary>
+    public void ToggleConnection() { if (Session != null) Connection.Pause(); else Connection.Kick(true); }
+
+    /// <summary>Beendet die App (das Schließen des Hauptfensters legt sie nur ab).</summary>
+    public void Shutdown() =>
+        (Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+
     /// <summary>„Dateien senden …“: öffnet sofort den Auswahldialog.</summary>
     public async Task PickAndSendFilesAsync(Avalonia.Controls.Window owner)
     {

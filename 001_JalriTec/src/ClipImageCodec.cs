@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Media.Imaging;
 using JalriTec.Core;
 
@@ -10,6 +11,8 @@ public static class ClipImageCodec
 {
     // Stufen für die längste Kante; int.MaxValue = Originalgröße.
     private static readonly int[] Edges = [int.MaxValue, 3840, 2560, 1920, 1280];
+
+    public const string MimePng = "image/png", MimeJpeg = "image/jpeg";
 
     public static ClipImage? Normalize(byte[]? raw, Bitmap? bmp)
     {

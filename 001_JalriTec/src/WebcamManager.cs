@@ -230,7 +230,7 @@ public sealed class WebcamManager : IDisposable
         Set(Phase.Starting, reconnect ? "Verbunden – starte die Kamera am Handy neu …" : "Starte die Kamera am Handy …");
 
         // Same as OutWidth: 1280 × 1080 / 720 = 1920.
-        var req = Webcam.NormalizeStart(Facing, 1280 * OutHeight / 720, OutHeight, 30, Bitrate);
+        var req = Webcam.NormalizeStart(Facing, 1280 * OutHeight / 720, OutHeight, 30, Bitrate, null);
         var state = await session.StartWebcamAsync(req);
         if (seq != _startSeq || !Active) return;       // stopped or restarted in the meantime
 

@@ -1,4 +1,5 @@
 using JalriTec.Core;
+using JalriTec.Platform;
 using JalriTec.Video;
 
 // One headless webcam session from the command line.

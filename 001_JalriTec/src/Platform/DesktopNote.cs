@@ -9,4 +9,10 @@ public sealed record DesktopNote(
     IReadOnlyList<(string Id, string Label)> Actions,
     bool Silent,
     bool Persistent = false,
-    string Category = "im.received");
+    string Category = "im.received")
+{
+    /// <summary>Die Form, in der AppHost sie baut: der Klang kommt aus dem Schlüssel (der Kategorie).</summary>
+    public DesktopNote(string Key, string App, string Title, string Text,
+        IReadOnlyList<(string Id, string Label)> Actions, string SoundKey, byte[]? Icon = null, bool Persistent = false)
+        : this(Key, App, Title, Text, Icon, Actions, false, Persistent, SoundKey) { }
+}

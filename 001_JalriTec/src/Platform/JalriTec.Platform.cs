@@ -28,4 +28,6 @@ public enum VirtualCameraProblem
     OtherDevice,
     /// <summary>Hier nicht unterstützt.</summary>
     Unsupported,
+    // Namen, unter denen das Webcam-Fenster dieselben Gründe liest.
+    ModuleMissing = NotLoaded, NoPackageManager = NotInstalled, NoAccess = OtherDevice,
 }

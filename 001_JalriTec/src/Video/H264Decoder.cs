@@ -79,6 +79,24 @@ public sealed class H264Decoder : IDisposable
     }
 
     /// <summary>
+    /// Decodes one access unit and calls onFrame for each frame it yields; false when the decoder
+    /// refuses it. Units without a slice (parameter sets) are held and sent with the next slice.
+    /// </summary>
+    public unsafe bool Decode(ReadOnlySpan<byte> au, Action onFrame)
+    {
+        if (!HasSlice(au)) { _pending = _pending == null ? au.ToArray() : [.. _pending, .. au]; return true; }
+        if (_pending != null) { au = (byte[])[.. _pending, .. au]; _pending = null; }
+        fixed (byte* p = au)
+        {
+            _packet.Data = (nint)p;
+            _packet.Size = au.Length;
+            if (_codec.SendPacket(_packet) < 0) return false;
+        }
+        while (_codec.ReceiveFrame(_frame) == 0) onFrame();
+        return true;
+    }
+
+    /// <summary>
     /// Converts the current frame to BGRA at its own size. dst must hold Height rows of stride
     /// bytes, with stride at least Width * 4.
     /// </summary>

@@ -11,7 +11,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using JalriTec.Core;
-using JalriTec.Core.Peers;
+using static JalriTec.Core.Peers;
 using JalriTec.Theme;
 
 namespace JalriTec.Views;
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         // Set first so every early validation message appears in the danger colour.
         PairStatus.Foreground = Brush("Danger");
         if (code.Length != 6 || !code.All(char.IsDigit)) { PairStatus.Text = "Bitte den 6-stelligen Code vom Handy eingeben."; return; }
-        if (ConnectionManager.ParseAddress(address).Ip == null) { PairStatus.Text = "Adresse ungültig. Beispiel: 192.168.1.20:8787"; return; }
+        if (ConnectionManager.ParseAddress(address).Host == null) { PairStatus.Text = "Adresse ungültig. Beispiel: 192.168.1.20:8787"; return; }
 
         // Both buttons stay disabled while one pairing runs. The finally block re-enables them on
         // every outcome.
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
                     PairStatus.Foreground = Brush("Accent");
                     PairStatus.Text = "Vergleichscode: " + Crypto.FormatSas(sas) +
                         "\nPrüfe am Handy, ob dort genau dieselben Ziffern stehen, und bestätige dort. Weichen sie ab, lehne am Handy ab.";
-                }));
+                }), CancellationToken.None);
             CodeBox.Text = "";
             PairStatus.Foreground = Brush("Ok");
             PairStatus.Text = phone.Version >= 3 ? "Gekoppelt und verbunden." : "Gekoppelt. Für die Begleitfunktionen ViseOS auf dem Handy aktualisieren – Spiegeln geht schon.";
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
     /// <summary>Über das USB-Tethering: findet das Gegenüber von selbst. Mit eingegebenem Code wird direkt gekoppelt.</summary>
     private async Task UsbAsync()
     {
-        var usb = ConnectionManager.Format("192.168.42.129", 8787);
+        var usb = ConnectionManager.Format(ConnectionManager.UsbHost, 8787);
         // Any six characters lead straight to pairing. PairAsync then checks that they are all
         // digits.
         if ((CodeBox.Text ?? "").Trim().Length == 6) { await PairAsync(usb); return; }
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         }
         // Runs on every render, even when tiles are kept, so progress and state change without
         // rebuilding the tiles.
-        foreach (var (it, t) in _tiles) UpdateTile(it, t.Tile, t.State);
+        foreach (var (it, t) in _tiles) UpdateTile(it, t.Tile, t.Preview);
     }
 
     private (Border Tile, TextBlock State) BuildTile(PhoneFilesManager.Item it)
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
         tile.PointerExited += (_, _) => { if (menu.IsOpen) return; tile.Background = Brushes.Transparent; tile.BorderBrush = Brushes.Transparent; };
         tile.PointerPressed += (_, e) => OnTilePressed(it, e);
         tile.PointerMoved += (_, e) => OnTileMoved(it, e);
-        tile.PointerReleased += (_, _) => _ = OnTileReleased(it);
+        tile.PointerReleased += (_, _) => { _pressArgs = null; _pressItem = null!; };
 
         void Item(string header, Func<Task> action)
         {
@@ -268,8 +268,8 @@ public partial class MainWindow : Window
             menu.Items.Add(i);
         }
         Item("Öffnen", () => _host.PhoneFiles.OpenAsync(it, this));
-        Item("Speichern unter …", () => _host.PhoneFiles.SaveAsDialogAsync(it, this));
-        Item("In Downloads speichern", () => _host.PhoneFiles.DownloadAsync(it, this));
+        Item("Speichern unter …", () => _host.PhoneFiles.SaveAsAsync(it, this));
+        Item("In Downloads speichern", () => _host.PhoneFiles.SaveToDownloadsAsync(it, this));
         tile.ContextMenu = menu;
 
         return (tile, state);
@@ -372,6 +372,6 @@ public partial class MainWindow : Window
             life.Shutdown();
     }
 
-    private T FindRequired<T>(string name) where T : Control =>
+    private T F<T>(string name) where T : Control =>
         this.FindControl<T>(name) ?? throw new InvalidOperationException(name);
 }

@@ -8,7 +8,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using JalriTec.Theme;
 using JalriTec.Core;
-using JalriTec.Core.Peers;
+using static JalriTec.Core.Peers;
 
 using System;
 using System.Collections.Concurrent;
@@ -32,25 +32,6 @@ public partial class MainWindow : Window
     private bool _loading;
     private bool _quitting;
 
-    private readonly TextBlock PhoneName, StateText, BatteryText, NetworkText, ActivityText,
-        HotspotLabel, RssiText, BluetoothText, NoPhones, PairStatus, UpdateLine,
-        VersionText, LastLinkText, PhoneFilesStatus, PhoneFilesHint;
-    private readonly ViseBadge StateDot;
-    private readonly Button MirrorButton, SmsButton, CallsButton, FileButton,
-        HotspotButton, ConnectButton, ManualAddressSave, PairButton, UsbButton,
-        QuitButton, LinkButton, LastLinkButton, PhoneFilesRefresh;
-    private readonly Button WebcamButton;
-    private readonly TextBlock WebcamLabel;
-    private readonly ToggleSwitch AutoConnectSwitch, ClipboardSwitch, NotifySwitch,
-        SmsNotifySwitch, AutostartSwitch, UnlockSwitch, ClipImagesSwitch, HandoffSwitch;
-    private readonly StackPanel PhoneFilesSection;
-    private readonly WrapPanel PhoneFilesPanel;
-    private readonly Grid LastLinkRow;
-    private readonly TextBox ManualAddressBox, AddressBox, CodeBox;
-    private readonly Slider RssiSlider;
-    private readonly StackPanel PhoneList, UnlockPanel;
-    private readonly Border DropOverlay;
-    private readonly Grid ActivityRow;
 
     private PointerPressedEventArgs? _pressArgs;
     private Point _pressPos;
@@ -67,7 +48,7 @@ public partial class MainWindow : Window
     public MainWindow(AppHost host)
     {
         _host = host;
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
         PhoneName = this.F<TextBlock>("PhoneName"); StateText = this.F<TextBlock>("StateText");
         BatteryText = this.F<TextBlock>("BatteryText"); NetworkText = this.F<TextBlock>("NetworkText");
         ActivityText = this.F<TextBlock>("ActivityText");
@@ -159,7 +140,7 @@ public partial class MainWindow : Window
             // With a session the button pauses the connection; without one it starts a
             // user-initiated attempt.
             if (_host.Session != null) _host.Connection.Pause();
-            else _host.Connection.Kick(userInitiated: true);
+            else _host.Connection.Kick(true);
         };
         QuitButton.Click += (_, _) => Quit();
 
@@ -247,9 +228,9 @@ public partial class MainWindow : Window
         {
             LinkState.Connected when session != null => (Brush("Ok"), "Verbunden · " + connection.CurrentAddress),
             LinkState.Searching => (Brush("Warn"), connection.StateText.Length > 0 ? connection.StateText : "Suche …"),
-            LinkState.Paused => (Brush("Warn"), connection.StateText),
+            LinkState.Idle => (Brush("Warn"), connection.StateText),
             LinkState.Error => (Brush("Danger"), connection.StateText),
-            LinkState.Idle => (Brush("Dim"), "Unten ein Handy koppeln."),
+            LinkState.NoPhone => (Brush("Dim"), "Unten ein Handy koppeln."),
             _ => (Brush("Dim"), connection.StateText.Length > 0 ? connection.StateText : "Getrennt"),
         };
         StateDot.Fill = dot;
@@ -271,8 +252,8 @@ public partial class MainWindow : Window
 
         bool online = session != null;
         // With a paired phone, mirroring stays available while offline unless the connection is
-        // searching, in error or idle with auto-connect on.
-        MirrorButton.IsEnabled = p != null && (online || connection.State == LinkState.Paused || !_host.Settings.Value.AutoConnect || connection.State == LinkState.Disconnected);
+        // searching or in error; paused (Idle) and a phone that can only mirror (NeedsUpdate) keep it.
+        MirrorButton.IsEnabled = p != null && (online || connection.State == LinkState.Idle || !_host.Settings.Value.AutoConnect || connection.State == LinkState.NeedsUpdate);
         // The null-forgiving operator holds because online is only true when session is not null.
         SmsButton.IsEnabled = online && session!.Has("sms");
         CallsButton.IsEnabled = online && session!.Has("calls");

@@ -7,7 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using JalriTec.Core;
-using JalriTec.Core.Peers;
+using static JalriTec.Core.Peers;
 using JalriTec.Platform;
 using JalriTec.Video;
 using JalriTec.Theme;
@@ -170,7 +170,7 @@ public class MirrorWindow : Window
         {
             // eigene Verbindung – bei v3 öffnet nur die Steuerung-App eine,
             // das hier wartet dann auf die Bestätigung am Handy.
-            if (_phone.Version >= 3 || _host.Connection.State == LinkState.Waiting)
+            if (_phone.Version >= 3 || _host.Connection.State == LinkState.Searching)
             {
                 _overlay.Text = "Handy nicht verbunden – warte auf Verbindung …";
                 _host.Connection.Kick(true);

@@ -170,9 +170,9 @@ public class SmsWindow : Window
         {
             right.Children.Add(new Border
             {
-                Background = (IBrush)FindResource("Accent")!, CornerRadius = new Avalonia.CornerRadius(6, 2, 6, 2),
+                Background = (IBrush)this.FindResource("Accent")!, CornerRadius = new Avalonia.CornerRadius(6, 2, 6, 2),
                 Padding = new Avalonia.Thickness(6, 0), HorizontalAlignment = HorizontalAlignment.Right,
-                Child = new TextBlock { Text = t.Unread.ToString(), Foreground = (IBrush)FindResource("AccentInk")!, FontSize = 11, FontWeight = FontWeight.SemiBold },
+                Child = new TextBlock { Text = t.Unread.ToString(), Foreground = (IBrush)this.FindResource("AccentInk")!, FontSize = 11, FontWeight = FontWeight.SemiBold },
             });
         }
         grid.Children.Add(right);
@@ -237,8 +237,8 @@ public class SmsWindow : Window
         {
             Radius = 12, Cut = 8, Padding = new Avalonia.Thickness(12, 8), MaxWidth = 460,
             HorizontalAlignment = outgoing ? HorizontalAlignment.Right : HorizontalAlignment.Left,
-            Background = (IBrush)FindResource(outgoing ? "AccentFill" : "Panel2")!,
-            BorderBrush = (IBrush)FindResource(outgoing ? "Accent" : "Line")!,
+            Background = (IBrush)this.FindResource(outgoing ? "AccentFill" : "Panel2")!,
+            BorderBrush = (IBrush)this.FindResource(outgoing ? "Accent" : "Line")!,
             Child = panel,
         };
     }

@@ -79,8 +79,8 @@ public sealed class BluezProximity : IProximitySource, IDisposable
                     var ifaces = ReadInterfaces(ref r);
                     return (path, ifaces);
                 },
-                (ex, v) => { if (ex is null) foreach (var (i, props) in v.ifaces) Update(v.path, i, props); },
-                null, false).ConfigureAwait(false);
+                handler: (ex, v) => { if (ex is null) foreach (var (i, props) in v.ifaces) Update(v.path, i, props); },
+                readerState: null, emitOnCapturedContext: false, flags: ObserverFlags.None).ConfigureAwait(false);
 
             await conn.WatchSignalAsync(Bluez, null, "org.freedesktop.DBus.Properties",
                 "PropertiesChanged",
@@ -92,8 +92,8 @@ public sealed class BluezProximity : IProximitySource, IDisposable
                     // body; the invalidated-properties list is not read.
                     return (path: m.PathAsString ?? "", iface, props);
                 },
-                (ex, v) => { if (ex is null) Update(v.path, v.iface, v.props); },
-                null, false).ConfigureAwait(false);
+                handler: (ex, v) => { if (ex is null) Update(v.path, v.iface, v.props); },
+                readerState: null, emitOnCapturedContext: false, flags: ObserverFlags.None).ConfigureAwait(false);
 
             await RefreshAsync().ConfigureAwait(false);
         }
