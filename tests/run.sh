@@ -1,5 +1,9 @@
 #!/usr/bin/env bash
-# The one test command: builds everything and runs all tests.
+# The one test command: brings up the hosts (stubs/hosts.sh), builds everything and runs all tests.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+export JALRITEC_HOSTS_DIR=${JALRITEC_HOSTS_DIR:-$(mktemp -d /tmp/jalritec-hosts.XXXXXX)}
+unset DISPLAY
+eval "$(sh stubs/hosts.sh)"
+trap 'sh stubs/hosts.sh stop' EXIT
 dotnet test JalriTec.sln
