@@ -35,8 +35,7 @@ public class PhoneLinkTests
         var first = await f.PairAsync();
         f.Connection.Start();
         f.Phone.Execute("drop");
-        await PhoneFixture.Until(() => f.Connection.Session is { IsAlive: true } s && s != first);
-        Assert.Equal(LinkState.Connected, f.Connection.State);
+        await PhoneFixture.Until(() => f.Connection.Session is { IsAlive: true } s && s != first && f.Connection.State == LinkState.Connected);
 
         f.Phone.Execute("newkey");
         f.Phone.Execute("drop");
