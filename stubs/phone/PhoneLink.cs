@@ -136,12 +136,13 @@ internal sealed class PhoneLink
             Close($"confirmation wrong (wrong code?): status {st} ({StatusName(st)})");
             return false;
         }
-        Write(Concat(Int(Protocol.StOk), keys.ConfirmP));
         _c2p = keys.C2P; _p2c = keys.P2C;
         _phone.LastSas = keys.Sas;
+        // Ready for 'confirm' before the PC can show the SAS.
+        AwaitingConfirm = role == Protocol.RolePair;
+        Write(Concat(Int(Protocol.StOk), keys.ConfirmP));
         if (role == Protocol.RolePair)
         {
-            AwaitingConfirm = true;
             Log($"PAIRING SAS {Crypto.FormatSas(keys.Sas)} – compare with the PC, then type 'confirm' or 'refuse'");
         }
         else
@@ -318,8 +319,8 @@ internal sealed class PhoneLink
         _upSum = 0;
     }
 
-    /// <summary>Sends a file of the phone: 26 {name, size[, req]}, 27 chunks, 28.</summary>
-    public void SendFile(string path, int? req)
+    /// <summary>Sends a file of the phone: 26 {name, size[, req]}, 27 chunks, 28 (with cancel: after one chunk, {cancel:true}).</summary>
+    public void SendFile(string path, int? req, bool cancel = false)
     {
         var fi = new FileInfo(path);
         SendJson(Protocol.TFileOpen, req is int r ? new { name = fi.Name, size = fi.Length, req = r } : new { name = fi.Name, size = fi.Length } as object);
@@ -327,8 +328,9 @@ internal sealed class PhoneLink
         {
             var buf = new byte[Protocol.ChunkSize];
             int n;
-            while ((n = fs.Read(buf)) > 0) Send(Protocol.TFileChunk, buf.AsSpan(0, n));
+            while ((n = fs.Read(buf)) > 0 && !(cancel && fs.Position > n)) Send(Protocol.TFileChunk, buf.AsSpan(0, n));
         }
+        if (cancel) { SendJson(Protocol.TFileClose, new { cancel = true }); Log($"file cancelled: {fi.Name}"); return; }
         Send(Protocol.TFileClose, []);
         Log($"file sent: {fi.Name} ({fi.Length} B)" + (req is null ? "" : $" for request {req}"));
     }
