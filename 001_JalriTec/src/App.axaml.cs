@@ -69,11 +69,11 @@ public partial class App : Application
         var menu = new NativeMenu();
         Item("JalriTec öffnen", () => _host?.ShowMain());
         menu.Add(new NativeMenuItemSeparator());
-        _miMirror = Item("Bildschirm des Handys", () => _host?.ShowMain());
-        _miSms = Item("SMS", () => _host?.ShowMain());
-        _miCalls = Item("Anrufe", () => _host?.ShowMain());
-        _miFile = Item("Dateien senden …", () => _host?.ShowMain());
-        _miLink = Item("Link am Handy öffnen …", () => _host?.ShowMain());
+        _miMirror = Item("Bildschirm des Handys", () => _host?.ShowMirror());
+        _miSms = Item("SMS", () => _host?.ShowSms());
+        _miCalls = Item("Anrufe", () => _host?.ShowCalls());
+        _miFile = Item("Dateien senden …", () => { _host?.ShowMain(); _ = _host?.PickAndSendFilesAsync(_host.MainWindow!); });
+        _miLink = Item("Link am Handy öffnen …", () => _ = _host?.ShowOpenOnPhoneAsync());
         _miLastLink = Item("Zuletzt vom Handy öffnen", () => _host?.OpenInBrowser(_host.LastPhoneLink?.Url)); _miLastLink.IsVisible = false;
         _miHotspot = Item("Hotspot verbinden", () => _ = _host?.ToggleHotspotAsync());
         _miWebcam = Item("Handy als Webcam …", () => _host?.ShowWebcam());

@@ -187,7 +187,8 @@ public sealed partial class AppHost : IDisposable
         });
         s.SmsReceived += m => Ui(() => OnSmsReceived(m));
         s.StatusChanged += () => Ui(() => Changed?.Invoke());
-        s.CapsChanged += () => Ui(() => { UpdateProximityScan(); Changed?.Invoke(); });
+        // The caps can arrive after the start below, so the phone's files are loaded once they say "phonefiles".
+        s.CapsChanged += () => Ui(() => { UpdateProximityScan(); Changed?.Invoke(); if (MainWindow is { IsVisible: true } w) _ = PhoneFiles.RefreshAsync(w, TimeSpan.FromSeconds(20)); });
         s.KeysReceived += () => Ui(UpdateProximityScan);
         s.Files.Started += (name, size) => Ui(() => SetActivity($"Empfange {name} ({FormatSize(size)}) …"));
         s.Files.Completed += path => Ui(() => OnFileReceived(path));

@@ -34,7 +34,7 @@ public sealed class ConnectionManager : IDisposable
     private readonly Func<string> _downloads;
     private readonly SemaphoreSlim _kick = new(0);
     private readonly CancellationTokenSource _cts = new();
-    private volatile bool _paused;
+    private volatile bool _paused, _userKick;
     private int _attempt;
     private Task? _loop;
 
@@ -92,7 +92,8 @@ public sealed class ConnectionManager : IDisposable
     /// <summary>Anstoß: jetzt verbinden; hebt auf Wunsch eine Pause auf.</summary>
     public void Kick(bool resume = true)
     {
-        if (resume) { _paused = false; }
+        // A resuming kick is the user's own: it also makes one attempt while auto-connect is off.
+        if (resume) { _paused = false; _userKick = true; }
         // Resetting the attempt counter makes the next failure wait 3 s again instead of the grown
         // delay.
         _attempt = 0;
@@ -136,11 +137,11 @@ public sealed class ConnectionManager : IDisposable
                     await WaitKick(Timeout.InfiniteTimeSpan, ct).ConfigureAwait(false);
                     continue;
                 }
-                // SetState is called only on the change to Idle, so a repeated kick while paused
-                // does not raise StateChanged again.
-                if (_paused || !_settings.Value.AutoConnect)
+                // SetState is called only on the change to Idle (or on the first pass, whose Idle has
+                // no text yet), so a repeated kick while paused does not raise StateChanged again.
+                if (_paused || (!_settings.Value.AutoConnect && !_userKick))
                 {
-                    if (State != LinkState.Idle)
+                    if (State != LinkState.Idle || StateText.Length == 0)
                     {
                         SetState(LinkState.Idle, _paused ? "Getrennt." : "Automatisches Verbinden ist aus.");
                     }
@@ -153,6 +154,7 @@ public sealed class ConnectionManager : IDisposable
                 {
                     SetState(LinkState.Searching, $"Suche {phone.Name} …");
                 }
+                _userKick = false;
                 var result = await TryConnectAsync(phone, ct).ConfigureAwait(false);
                 // Eine Sitzung wurde übernommen → weiter warten.
                 if (result is null) { _attempt = 0; continue; }

@@ -276,7 +276,8 @@ public sealed partial class StandInPhone
         lock (Gate) _notes[a[0]] = actions.Select(x => x.title).ToArray();
         Broadcast(Protocol.TNotify, new
         {
-            key = a[0], pkg = "app." + a[1].ToLowerInvariant(), app = a[1], title = a[2], text = a[3],
+            key = a[0], pkg = "app." + a[1].ToLowerInvariant(), app = a[1], title = a[2],
+            text = string.Join(' ', a.Skip(3).Where(x => !x.StartsWith("act=") && !x.StartsWith("reply=") && x != "silent")),
             when = Now, icon = (string?)null, actions, silent = extra.Contains("silent"),
         });
         return $"notification {a[0]} posted with {actions.Length} action(s)";

@@ -20,7 +20,7 @@
 //   pair [CODE|off]                   open pairing with a new or given code, or close it; `code` shows it
 //   confirm | refuse                  answer the pending pairing (after the SAS was compared)
 //   unlock yes|no                     answer the pending unlock request
-//   notify KEY APP TITLE TEXT [act=LABEL]... [reply=LABEL] [silent]   post a notification
+//   notify KEY APP TITLE TEXT... [act=LABEL]... [reply=LABEL] [silent]   post a notification ("…" groups words)
 //   dismiss KEY                       remove a notification on the phone
 //   sms NUMBER TEXT...                an incoming SMS
 //   ring NUMBER                       an incoming call (rings)
@@ -30,7 +30,7 @@
 //   copy TEXT...                      copy text on the phone (clipboard to the PC)
 //   copyimg FILE                      copy a PNG/JPEG image on the phone
 //   link URL [TITLE]                  share a link to the PC
-//   send FILE                         send a file to the PC
+//   send FILE [cancel]                send a file to the PC (cancel: stop after the first chunk)
 //   status [battery=N] [charging=on|off] [unlocked=on|off] [network=NAME]
 //   hotspot ok|ERROR                  let the hotspot work, or fail with ERROR
 //   accept on|off                     accept files from the PC, or refuse them ("disabled")
@@ -102,7 +102,7 @@ public sealed partial class StandInPhone : IDisposable
     internal bool Charging;
     internal bool Unlocked = true;
     internal long UnlockedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-    internal string Network = "WLAN";
+    internal string Network = "wifi";
     internal string? HotspotError;
     internal bool HotspotOn;
     internal bool AcceptFiles = true;
@@ -334,7 +334,7 @@ public sealed partial class StandInPhone : IDisposable
             case "help":
                 return "pair [CODE|off], code, confirm, refuse, unlock yes|no, notify KEY APP TITLE TEXT [act=L] [reply=L] [silent], " +
                        "dismiss KEY, sms NUMBER TEXT, ring NUMBER, answer [ID], hangup [ID], missed NUMBER, copy TEXT, copyimg FILE, " +
-                       "link URL [TITLE], send FILE, status [battery=N] [charging=on|off] [unlocked=on|off] [network=NAME], " +
+                       "link URL [TITLE], send FILE [cancel], status [battery=N] [charging=on|off] [unlocked=on|off] [network=NAME], " +
                        "hotspot ok|ERROR, accept on|off, camoff, newkey, drop, list, quit";
             case "pair": return Pair(Arg(0));
             case "code":
@@ -357,7 +357,7 @@ public sealed partial class StandInPhone : IDisposable
             case "link":
             {
                 var req = Interlocked.Increment(ref _handoffReq);
-                Broadcast(Protocol.THandoff, new { req, url = Arg(0), title = Rest(1) });
+                Broadcast(Protocol.THandoff, new { req, url = Arg(0), title = a.Count > 1 ? Rest(1) : null });
                 return $"link shared (req {req})";
             }
             case "send":
@@ -365,7 +365,7 @@ public sealed partial class StandInPhone : IDisposable
                 var path = Path.GetFullPath(Arg(0));
                 if (!File.Exists(path)) return "no such file: " + path;
                 var links = Ready.ToList();
-                foreach (var l in links) _ = Task.Run(() => l.SendFile(path, null));
+                foreach (var l in links) _ = Task.Run(() => l.SendFile(path, null, Arg(1) == "cancel"));
                 return $"sending {Path.GetFileName(path)} ({new FileInfo(path).Length} B) to {links.Count} link(s)";
             }
             case "status": return SetStatus(a);

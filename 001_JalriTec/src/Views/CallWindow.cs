@@ -103,6 +103,8 @@ public class CallWindow : Window
             {
                 // A picked contact puts its number in the box and hides the list.
                 NumberBox.Text = tag;
+                // Setting the text starts a search for the number; it is dropped so the list stays hidden.
+                _search?.Cancel();
                 ContactList.IsVisible = false;
             }
         };
@@ -146,6 +148,7 @@ public class CallWindow : Window
     public void Prefill(string number)
     {
         NumberBox.Text = number;
+        _search?.Cancel();
         ContactList.IsVisible = false;
     }
 

@@ -676,6 +676,9 @@ public partial class MainWindow : Window
         {
             Name = "DropOverlay",
             IsVisible = false,
+            // Not a drop target of its own: showing it must not move the drag to another element,
+            // whose DragLeave would hide it again at once.
+            IsHitTestVisible = false,
             BorderThickness = new Thickness(2),
             CornerRadius = new CornerRadius(14, 3, 14, 3),
             Margin = new Thickness(10),
