@@ -166,13 +166,12 @@ public class ConnectionCandidateTests
         await f.PairAsync();
         var pub = Convert.ToBase64String(f.Phone.PublicKey);
         MdnsService Service(string id) => new("x", "h", [IPAddress.Loopback], f.Phone.Port, new Dictionary<string, string> { ["id"] = id });
-        // The session's own writes (name, keys) come first, so they cannot put the address back.
-        await PhoneFixture.Until(() => f.Peers.GetKeys(pub) is not null && f.Peers.Find(pub)!.Name == "Testhandy");
+        // Paused first, so no write of the ended session can put the stored address back.
+        f.Connection.Start();
+        f.Connection.Pause();
         f.Peers.Save(pub, "Testhandy", "127.0.0.1:1");
         f.Connection.Discover = _ => Task.FromResult<IReadOnlyList<MdnsService>>([Service("0000000000000000")]);
-        f.Connection.ConnectTimeout = TimeSpan.FromSeconds(1);
-        f.Connection.Start();
-        f.Phone.Execute("drop");
+        f.Connection.Kick();
         await PhoneFixture.Until(() => f.Connection.StateText.Contains("nicht erreichbar"));
 
         f.Connection.Discover = _ => Task.FromResult<IReadOnlyList<MdnsService>>([Service(f.Phone.Id)]);

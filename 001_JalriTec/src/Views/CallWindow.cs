@@ -103,8 +103,9 @@ public class CallWindow : Window
             {
                 // A picked contact puts its number in the box and hides the list.
                 NumberBox.Text = tag;
-                // Setting the text starts a search for the number; it is dropped so the list stays hidden.
-                _search?.Cancel();
+                // The new text starts a search for the number (TextChanged is raised later, posted); it
+                // is dropped so the list stays hidden.
+                Dispatcher.UIThread.Post(() => _search?.Cancel());
                 ContactList.IsVisible = false;
             }
         };
@@ -148,7 +149,7 @@ public class CallWindow : Window
     public void Prefill(string number)
     {
         NumberBox.Text = number;
-        _search?.Cancel();
+        Dispatcher.UIThread.Post(() => _search?.Cancel());
         ContactList.IsVisible = false;
     }
 
