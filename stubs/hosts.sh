@@ -35,7 +35,9 @@ load-module module-sine-source source_name=mic frequency=440
 set-default-sink speaker
 set-default-source mic
 PA
-bg pulseaudio pulseaudio -n -F "$RUN/pulse.pa" --exit-idle-time=-1 --daemonize=no
+mkdir -p "$RUN/pulse" && chmod 700 "$RUN/pulse"
+# its own runtime dir and home, so that several host sets (and their pid files) do not meet
+bg pulseaudio env XDG_RUNTIME_DIR="$RUN/pulse" HOME="$RUN/pulse" pulseaudio -n -F "$RUN/pulse.pa" --exit-idle-time=-1 --daemonize=no
 dotnet build "$ROOT/stubs/systembus" -o "$RUN/systembus" > "$RUN/systembus-build.log" 2>&1
 bg systembus dotnet "$RUN/systembus/JalriTec.StandInSystemBus.dll"
 sleep 2
