@@ -45,6 +45,16 @@ public static class HeadlessApp
     public static Task Run(Action action) { _ = Started.Value; return Dispatcher.UIThread.InvokeAsync(action).GetTask(); }
     public static Task Run(Func<Task> action) { _ = Started.Value; return Dispatcher.UIThread.InvokeAsync(action); }
 
+    /// <summary>Pairs a new in-process stand-in phone with the program; the phone confirms as soon as it is asked.</summary>
+    public static async Task<StandInPhone.StandInPhone> PairPhoneAsync(string stateDir)
+    {
+        var phone = new StandInPhone.StandInPhone(new StandInPhone.StandInPhoneOptions { Port = 0, MdnsPort = 0, PairCode = "123456", Console = false, StateDir = stateDir });
+        phone.Start();
+        var paired = await Host.Connection.PairAsync("127.0.0.1:" + phone.Port, "123456", _ => phone.Execute("confirm"), CancellationToken.None);
+        await Until(() => Host.Session is { Caps: not null, Status: not null } s && s.Phone.PublicKey == paired.PublicKey);
+        return phone;
+    }
+
     /// <summary>Waits until <paramref name="done"/>, read on the UI thread, holds.</summary>
     public static async Task Until(Func<bool> done, int seconds = 10)
     {

@@ -14,11 +14,10 @@ public class Issue10JobTests
 {
     static async Task<(StandInPhone.StandInPhone, string)> PairAsync(string stateDir)
     {
-        var phone = new StandInPhone.StandInPhone(new StandInPhoneOptions { Port = 0, MdnsPort = 0, PairCode = "123456", Console = false, StateDir = stateDir });
-        phone.Start();
-        var p = await HeadlessApp.Host.Connection.PairAsync("127.0.0.1:" + phone.Port, "123456", _ => phone.Execute("confirm"), CancellationToken.None);
-        await HeadlessApp.Until(() => HeadlessApp.Host.Session is { Caps: not null } s && HeadlessApp.Host.Peers.GetKeys(s.Phone.PublicKey) is not null);
-        return (phone, p.PublicKey);
+        var phone = await HeadlessApp.PairPhoneAsync(stateDir);
+        var key = Convert.ToBase64String(phone.PublicKey);
+        await HeadlessApp.Until(() => HeadlessApp.Host.Peers.GetKeys(key) is not null);
+        return (phone, key);
     }
 
     [Fact]

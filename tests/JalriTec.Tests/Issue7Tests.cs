@@ -29,14 +29,7 @@ public class Issue7Tests
 
     static async Task<StandInPhone.StandInPhone> PairAsync()
     {
-        var phone = new StandInPhone.StandInPhone(new StandInPhoneOptions
-        {
-            Port = 0, MdnsPort = 0, PairCode = "123456", Console = false,
-            StateDir = Directory.CreateTempSubdirectory("jalritec-phone7").FullName,
-        });
-        phone.Start();
-        await Host.Connection.PairAsync("127.0.0.1:" + phone.Port, "123456", _ => phone.Execute("confirm"), CancellationToken.None);
-        await HeadlessApp.Until(() => Host.Session is { Caps: not null, Status: not null });
+        var phone = await HeadlessApp.PairPhoneAsync(Directory.CreateTempSubdirectory("jalritec-phone7").FullName);
         Dunst("close-all");
         return phone;
     }

@@ -16,13 +16,8 @@ public sealed class Issue8Tests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _phone = new StandInPhone.StandInPhone(new StandInPhoneOptions
-        {
-            Port = 0, MdnsPort = 0, PairCode = "123456", Console = false, StateDir = Path.Combine(_dir, "phone"),
-        });
-        _phone.Start();
-        _key = (await Host.Connection.PairAsync("127.0.0.1:" + _phone.Port, "123456", _ => _phone.Execute("confirm"), CancellationToken.None)).PublicKey;
-        await HeadlessApp.Until(() => Host.Session is { Caps: not null } s && s.Phone.PublicKey == _key);
+        _phone = await HeadlessApp.PairPhoneAsync(Path.Combine(_dir, "phone"));
+        _key = Convert.ToBase64String(_phone.PublicKey);
     }
 
     public Task DisposeAsync()

@@ -27,17 +27,9 @@ public class Issue9Tests
 
     static async Task<StandInPhone.StandInPhone> PairAsync()
     {
-        var phone = new StandInPhone.StandInPhone(new StandInPhoneOptions
-        {
-            Port = 0, MdnsPort = 0, PairCode = "123456", Console = false,
-            StateDir = Directory.CreateTempSubdirectory("jalritec-phone9").FullName,
-        });
-        phone.Start();
-        await Host.Connection.PairAsync("127.0.0.1:" + phone.Port, "123456", _ => phone.Execute("confirm"), CancellationToken.None);
         // The session's start remembers what the clipboard holds; it is queued on the UI thread
-        // before the phone's caps arrive, so it has run once Until sees them.
-        await HeadlessApp.Until(() => Host.Session?.Caps is not null);
-        return phone;
+        // before the phone's caps arrive, so it has run once the pairing sees them.
+        return await HeadlessApp.PairPhoneAsync(Directory.CreateTempSubdirectory("jalritec-phone9").FullName);
     }
 
     static async Task ForgetAsync(StandInPhone.StandInPhone phone)
