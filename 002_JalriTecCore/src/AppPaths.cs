@@ -25,11 +25,20 @@ public static class AppPaths
             if (!string.IsNullOrEmpty(env)) return env;
             if (OperatingSystem.IsWindows())
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalriTec");
+            return Path.Combine(XdgConfigHome, "jalritec");
+        }
+    }
+
+    /// <summary>$XDG_CONFIG_HOME, auch für den Autostart-Eintrag.</summary>
+    public static string XdgConfigHome
+    {
+        get
+        {
             var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") ?? "";
             // An empty or relative XDG_CONFIG_HOME is treated as unset and falls back to
             // Home/.config.
             if (xdg.Length == 0 || !Path.IsPathRooted(xdg)) xdg = Path.Combine(Home, ".config");
-            return Path.Combine(xdg, "jalritec");
+            return xdg;
         }
     }
 

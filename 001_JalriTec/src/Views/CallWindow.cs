@@ -102,11 +102,7 @@ public class CallWindow : Window
             if (ContactList.SelectedItem is ListBoxItem item && item.Tag is string tag)
             {
                 // A picked contact puts its number in the box and hides the list.
-                NumberBox.Text = tag;
-                // The new text starts a search for the number (TextChanged is raised later, posted); it
-                // is dropped so the list stays hidden.
-                Dispatcher.UIThread.Post(() => _search?.Cancel());
-                ContactList.IsVisible = false;
+                Prefill(tag);
             }
         };
 
@@ -149,6 +145,8 @@ public class CallWindow : Window
     public void Prefill(string number)
     {
         NumberBox.Text = number;
+        // The new text starts a search for the number (TextChanged is raised later, posted); it is
+        // dropped so the list stays hidden.
         Dispatcher.UIThread.Post(() => _search?.Cancel());
         ContactList.IsVisible = false;
     }

@@ -94,12 +94,7 @@ public sealed class LinuxPlatform : IPlatformServices
 public sealed class XdgAutostart(string file, string exe) : IAutostart
 {
     /// <summary>$XDG_CONFIG_HOME/autostart/jalritec.desktop (sonst ~/.config/autostart).</summary>
-    public static string DefaultFile()
-    {
-        var xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") ?? "";
-        if (xdg.Length == 0 || !Path.IsPathRooted(xdg)) xdg = Path.Combine(AppPaths.Home, ".config");
-        return Path.Combine(xdg, "autostart", "jalritec.desktop");
-    }
+    public static string DefaultFile() => Path.Combine(AppPaths.XdgConfigHome, "autostart", "jalritec.desktop");
 
     public bool Supported => true;
 
