@@ -156,8 +156,9 @@ public sealed partial class StandInPhone
         return c;
     }
 
-    /// <summary>Ends a call: reported once as "ended", then without it, and written to the call log.</summary>
-    private void End(CallData c, string type)
+    /// <summary>Ends a call: reported once as "ended", then without it, and written to the call log
+    /// with the type the program reads: "in", "out" or "missed".</summary>
+    private void End(CallData c, string type, string? how = null)
     {
         object body;
         lock (Gate)
@@ -170,7 +171,7 @@ public sealed partial class StandInPhone
         }
         BroadcastCalls(body);
         BroadcastCalls();
-        Log($"call {c.Id} ended ({type})");
+        Log($"call {c.Id} ended ({how ?? type})");
     }
 
     private CallData? FindCall(string id, Func<CallData, bool> fallback)
@@ -179,7 +180,7 @@ public sealed partial class StandInPhone
     }
 
     private static string EndType(CallData c) =>
-        c.Incoming ? (c.AnsweredAt > 0 ? "incoming" : "rejected") : "outgoing";
+        c.Incoming ? "in" : "out";
 
     /// <summary>A call command from the PC; the new call list follows the answer.</summary>
     internal (bool Ok, string Error) CallCommand(JsonElement b)
@@ -201,11 +202,11 @@ public sealed partial class StandInPhone
                 break;
             case "answer":
                 if (c is not { State: "ringing" }) return (false, "not_ringing");
-                lock (Gate) { c.State = "active"; c.Audio = audio; c.AnsweredAt = Now; }
+                lock (Gate) { c.State = "active"; c.Audio = audio; c.AnsweredAt = c.Since = Now; }
                 break;
             case "reject":
                 if (c is not { State: "ringing" }) return (false, "not_ringing");
-                End(c, "rejected");
+                End(c, "in", "rejected");
                 return (true, "");
             case "hangup":
                 if (c is null) return (false, "not_found");
@@ -242,7 +243,7 @@ public sealed partial class StandInPhone
     {
         var c = FindCall(id, x => x.State is "ringing" or "dialing");
         if (c is not { State: "ringing" or "dialing" }) return "no ringing or dialing call";
-        lock (Gate) { c.State = "active"; c.AnsweredAt = Now; }
+        lock (Gate) { c.State = "active"; c.AnsweredAt = c.Since = Now; }
         BroadcastCalls();
         return $"call {c.Id} active (audio on {c.Audio})";
     }

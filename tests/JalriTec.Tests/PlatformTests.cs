@@ -47,21 +47,12 @@ public class NotifierRuleTests
     }
 }
 
-/// <summary>J19: start on login is an XDG autostart entry that starts JalriTec in the tray.</summary>
+/// <summary>The autostart entry lives under XDG_CONFIG_HOME, the same rule as the program's config.</summary>
 public class AutostartTests
 {
     [Fact]
-    public void SwitchWritesAndRemovesTheEntry()
+    public void ASetConfigFolderIsUsedAndARelativeOneFallsBackToHomeConfig()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("jalritec-autostart").FullName, "autostart", "jalritec.desktop");
-        var a = new XdgAutostart(file, "/opt/jalritec/JalriTec");
-        Assert.False(a.Enabled);
-        a.Enabled = true;
-        Assert.True(a.Enabled);
-        Assert.Contains("Exec=\"/opt/jalritec/JalriTec\" --tray\n", File.ReadAllText(file));
-        a.Enabled = false;
-        Assert.False(File.Exists(file));
-
         var old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         try
         {

@@ -17,7 +17,7 @@ namespace JalriTec.Tests;
 /// notification actions and the opener are the hosts' (tests/run.sh): dunst and stubs/xdg-open.
 /// </summary>
 [Collection("App")]
-public class Issue9Tests
+public class ClipboardAndLinkTests
 {
     static AppHost Host => HeadlessApp.Host;
     static MainWindow Main => Host.MainWindow!;
@@ -29,7 +29,7 @@ public class Issue9Tests
     {
         // The session's start remembers what the clipboard holds; it is queued on the UI thread
         // before the phone's caps arrive, so it has run once the pairing sees them.
-        return await HeadlessApp.PairPhoneAsync(Directory.CreateTempSubdirectory("jalritec-phone9").FullName);
+        return await HeadlessApp.PairPhoneAsync(Directory.CreateTempSubdirectory("jalritec-clipboard-phone").FullName);
     }
 
     static async Task ForgetAsync(StandInPhone.StandInPhone phone)
@@ -120,7 +120,7 @@ public class Issue9Tests
             var line = await phone.WaitForAsync("clip image from PC", TimeSpan.FromSeconds(10));
             Assert.Contains($"image/png {png.Length} B 4x3 hash={ClipImage.HashOf(png)}", line);
 
-            var file = Path.Combine(HeadlessApp.Dir, "phone9.png");
+            var file = Path.Combine(HeadlessApp.Dir, "phone-clip.png");
             File.WriteAllBytes(file, Png(2, 2, 2));
             phone.Execute("copyimg " + file);
             await HeadlessApp.Until(() => Host.Activity.StartsWith("Bild vom Handy in der Zwischenablage"));

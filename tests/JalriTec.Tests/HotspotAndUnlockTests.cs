@@ -10,7 +10,7 @@ namespace JalriTec.Tests;
 
 /// <summary>J14 and J17 in the running program, against the stand-in phone and the NetworkManager and BlueZ stand-ins (stubs/hosts.sh).</summary>
 [Collection("App")]
-public class Issue10JobTests
+public class HotspotAndUnlockTests
 {
     static async Task<(StandInPhone.StandInPhone, string)> PairAsync(string stateDir)
     {
@@ -88,7 +88,7 @@ public class Issue10JobTests
 }
 
 /// <summary>The rules J17 rests on: the beacon's time windows and the pause after failures.</summary>
-public class Issue10RuleTests
+public class HotspotAndUnlockRuleTests
 {
     [Fact]
     public void BeaconMatchesOnlyItsKeyInTheNeighbouringWindows()

@@ -11,7 +11,7 @@ namespace JalriTec.Tests;
 
 /// <summary>J2, J3, J4, J18, J19 in the running program: pairing, state line, settings, tray, autostart.</summary>
 [Collection("App")]
-public class Issue6Tests
+public class PairingConnectionSettingsTrayAndAutostartTests
 {
     static MainWindow Main => HeadlessApp.Host.MainWindow!;
     static TrayIcon Tray => TrayIcon.GetIcons(Application.Current!)![0];
@@ -24,7 +24,7 @@ public class Issue6Tests
         var phone = new StandInPhone.StandInPhone(new StandInPhoneOptions
         {
             Port = 0, MdnsPort = 0, PairCode = "123456", Console = false,
-            StateDir = Directory.CreateTempSubdirectory("jalritec-phone6").FullName,
+            StateDir = Directory.CreateTempSubdirectory("jalritec-pairing-phone").FullName,
         });
         phone.Start();
         await HeadlessApp.Run(() => { Main.AddressBox.Text = "127.0.0.1:" + phone.Port; Main.CodeBox.Text = "123456"; Click(Main.PairButton); });

@@ -7,9 +7,9 @@ namespace JalriTec.Tests;
 
 /// <summary>J8–J10 in the running program: files to the phone, files from the phone, the phone's recent files.</summary>
 [Collection("App")]
-public sealed class Issue8Tests : IAsyncLifetime
+public sealed class FileTests : IAsyncLifetime
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("jalritec-i8").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("jalritec-files").FullName;
     StandInPhone.StandInPhone _phone = null!;
     string _key = "";
     static AppHost Host => HeadlessApp.Host;
@@ -102,9 +102,9 @@ public sealed class Issue8Tests : IAsyncLifetime
 }
 
 /// <summary>The rules J8–J10 rest on: safe names, unique paths, announced sizes, fetch targets.</summary>
-public sealed class Issue8RuleTests : IDisposable
+public sealed class FileRuleTests : IDisposable
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("jalritec-i8r").FullName;
+    readonly string _dir = Directory.CreateTempSubdirectory("jalritec-file-rules").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 

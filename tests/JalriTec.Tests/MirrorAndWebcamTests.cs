@@ -14,12 +14,12 @@ namespace JalriTec.Tests;
 
 /// <summary>J15 screen mirror and J16 phone as webcam, through the program; then the webcam rules they rest on.</summary>
 [Collection("App")]
-public class Issue11Tests
+public class MirrorAndWebcamTests
 {
     [Fact]
     public async Task MirrorShowsTheScreenAndSendsInputAtPhoneCoordinatesUntilClosed()
     {
-        var dir = Directory.CreateTempSubdirectory("jalritec-i11").FullName;
+        var dir = Directory.CreateTempSubdirectory("jalritec-mirror").FullName;
         using var phone = new StandInPhone.StandInPhone(new StandInPhoneOptions { Port = 0, MdnsPort = 0, PairCode = "123456", Console = false, StateDir = dir });
         phone.Start();
         var host = HeadlessApp.Host;
@@ -82,7 +82,7 @@ public class Issue11Tests
             w.Close();
         });
 
-        var dir = Directory.CreateTempSubdirectory("jalritec-i11cam").FullName;
+        var dir = Directory.CreateTempSubdirectory("jalritec-webcam").FullName;
         using var phone = new StandInPhone.StandInPhone(new StandInPhoneOptions { Port = 0, MdnsPort = 0, PairCode = "123456", Console = false, StateDir = Path.Combine(dir, "phone") });
         phone.Start();
         phone.Logged += l => { if (l.Contains("PAIRING SAS")) phone.Execute("confirm"); };

@@ -18,7 +18,7 @@ namespace JalriTec.Tests;
 /// them up): the user acts on notifications through dunst's context menu and in the program's windows.
 /// </summary>
 [Collection("App")]
-public class Issue7Tests
+public class NotificationSmsAndCallTests
 {
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     static AppHost Host => HeadlessApp.Host;
@@ -29,7 +29,7 @@ public class Issue7Tests
 
     static async Task<StandInPhone.StandInPhone> PairAsync()
     {
-        var phone = await HeadlessApp.PairPhoneAsync(Directory.CreateTempSubdirectory("jalritec-phone7").FullName);
+        var phone = await HeadlessApp.PairPhoneAsync(Directory.CreateTempSubdirectory("jalritec-calls-phone").FullName);
         Dunst("close-all");
         return phone;
     }
@@ -161,6 +161,8 @@ public class Issue7Tests
         var phone = await PairAsync();
         var w = await Open<CallWindow>(() => Host.ShowCalls());
         string State() => C<TextBlock>(w, "CallStateText").Text ?? "";
+        string?[] LogIcons() => C<ListBox>(w, "LogList").Items.Cast<ListBoxItem>()
+            .Select(i => ((Grid)i.Content!).Children.OfType<ViseIcon>().First().Icon).ToArray();
         try
         {
             await HeadlessApp.Until(() => C<ListBox>(w, "LogList").Items.Count == 3);
@@ -173,8 +175,11 @@ public class Issue7Tests
             await HeadlessApp.Run(() => Click(C<Button>(w, "DialButton")));
             await phone.WaitForAsync("\"cmd\":\"dial\",\"number\":\"+4917698765432\"", Wait);
             await HeadlessApp.Until(() => State() == "WÄHLT …");
+            var answered = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             phone.Execute("answer");
             await HeadlessApp.Until(() => State().StartsWith("IM GESPRÄCH"));
+            // The call time counts from the answer, not from the dial.
+            Assert.True(await HeadlessApp.Run(() => Host.Calls.Calls.Single().Since) >= answered);
 
             // Audio on the PC: the phone's frames play, the microphone's frames reach the phone.
             await HeadlessApp.Run(() => Click(C<Button>(w, "AudioButton")));
@@ -188,7 +193,7 @@ public class Issue7Tests
             await HeadlessApp.Run(() => Click(C<Button>(w, "AudioButton")));
             await HeadlessApp.Until(() => !Host.Calls.AudioRunning && (string)C<Button>(w, "AudioButton").Content! == "Ton an den PC");
             await HeadlessApp.Run(() => Click(C<Button>(w, "HangupButton")));
-            await phone.WaitForAsync("call c1 ended (outgoing)", Wait);
+            await phone.WaitForAsync("call c1 ended (out)", Wait);
             await HeadlessApp.Until(() => !C<ViseFrame>(w, "ActivePanel").IsVisible);
 
             // Incoming: a window and a notification; answered on the PC, hung up on the phone.
@@ -207,6 +212,9 @@ public class Issue7Tests
             await HeadlessApp.Run(() => Click(HeadlessApp.Life.Windows.OfType<IncomingCallWindow>().Single()
                 .GetLogicalDescendants().OfType<Button>().Last()));
             await phone.WaitForAsync("ended (rejected)", Wait);
+            // Newest first: the rejected call, the call back, the missed, the answered, the dialled one.
+            await HeadlessApp.Run(() => Click(C<Button>(w, "RefreshButton")));
+            await HeadlessApp.Until(() => LogIcons().Take(5).SequenceEqual(["call-in", "call-out", "close", "call-in", "call-out"]));
         }
         finally
         {
