@@ -94,7 +94,7 @@ public sealed class FileTests : IAsyncLifetime
         await HeadlessApp.Until(() => File.Exists(opened) && File.ReadAllText(opened).Contains(foto.CachedPath!));
 
         var target = Path.Combine(AppPaths.DownloadsDir, "Kamera.jpg");
-        File.Delete(target);
+        if (File.Exists(target)) File.Delete(target);
         await HeadlessApp.Run(() => files.SaveToDownloadsAsync(foto, Host.MainWindow));
         Assert.Equal(original, File.ReadAllBytes(target));
         Assert.Equal("Gespeichert: Kamera.jpg (Downloads/JalriTec)", Host.Activity);

@@ -133,6 +133,8 @@ public class PairingConnectionSettingsTrayAndAutostartTests
             phone.Execute("answer");
             await HeadlessApp.Until(() => Tray.ToolTipText!.EndsWith(" · Anruf: +491701234567"));
             phone.Execute("hangup");
+            // The live call brought the calls window up; closed, so the next phone gets a fresh one.
+            await HeadlessApp.Run(() => Assert.Single(HeadlessApp.Life.Windows.OfType<CallWindow>()).Close());
             await HeadlessApp.Run(() => ((INativeMenuItemExporterEventsImplBridge)TrayItem("SMS")).RaiseClicked());
             await HeadlessApp.Run(() => Assert.Single(HeadlessApp.Life.Windows.OfType<SmsWindow>()).Close());
 
