@@ -134,7 +134,7 @@ public partial class App : Application
             return item;
         };
         add(CompatStrings.G("bannerTitle", "Handoff"), () => _host.ShowMain());
-        add(CompatStrings.G("mNavSms", "Messages"), () => _host.ShowMirror());
+        add(CompatStrings.G("mNavMirror", "Phone screen"), () => _host.ShowMirror());
         add(CompatStrings.G("mNavMessages", "Messages"), () => _host.ShowSms());
         add(CompatStrings.G("mNavCalls", "Calls"), () => _host.ShowCalls());
         callsMenu = new NativeMenu();

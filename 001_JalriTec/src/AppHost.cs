@@ -480,10 +480,10 @@ public sealed partial class AppHost : IDisposable
         {
             var cb = Clipboard;
             if (cb is null) return;
-            // If SetBitmapAsync throws, the previous bitmap stays referenced and _lastClipSeq is
-            // left unchanged.
+            // If SetBitmapAsync throws, the new bitmap is disposed, the previous bitmap stays
+            // referenced and _lastClipSeq is left unchanged.
             var bmp = new Bitmap(new MemoryStream(img.Data));
-            await cb.SetBitmapAsync(bmp);
+            try { await cb.SetBitmapAsync(bmp); } catch { bmp.Dispose(); throw; }
             _clipBitmap?.Dispose();
             _clipBitmap = bmp;
             _lastClipSeq = Platform.ClipboardSequence; // eigenes Setzen nicht als Änderung zählen

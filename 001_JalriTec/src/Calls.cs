@@ -172,7 +172,7 @@ public sealed class CallManager : IDisposable
                 // callback runs on the capture thread.
                 _capture.Start(f => { session.SendCallAudio(_muted ? new byte[f.Length] : f); Interlocked.Increment(ref FramesUp); });
             }
-            catch (Exception ex) { _capture = null; AudioNote = "Mikrofon nicht verfügbar: " + ex.Message; }
+            catch (Exception ex) { _capture?.Dispose(); _capture = null; AudioNote = "Mikrofon nicht verfügbar: " + ex.Message; }
         else if (!shouldAudio && _capture != null) { _capture.Dispose(); _capture = null; }
     }
 

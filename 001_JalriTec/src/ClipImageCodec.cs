@@ -16,6 +16,8 @@ public static class ClipImageCodec
 
     public static ClipImage? Normalize(byte[]? raw, Bitmap? bmp)
     {
+        // A bitmap decoded here is disposed at the end; one the caller passed stays the caller's.
+        Bitmap? own = null;
         if (raw != null)
         {
             var sniffed = ClipImage.Sniff(raw);
@@ -29,11 +31,12 @@ public static class ClipImageCodec
                     return new ClipImage(sniffed, raw, w, h);
                 }
                 // zu groß: decodieren und unten neu kodieren
-                try { bmp ??= new Bitmap(new System.IO.MemoryStream(raw)); }
+                try { bmp ??= own = new Bitmap(new System.IO.MemoryStream(raw)); }
                 catch { return null; }
             }
         }
         if (bmp == null) return null;
+        using (own)
         foreach (var edge in Edges)
         {
             var px = bmp.PixelSize;

@@ -170,6 +170,9 @@ public sealed class PhoneFilesManager
 	{
 		try
 		{
+			// Yields first, so a failure before the transfer starts ends after EnsureCachedAsync has
+			// stored this task in Fetching, and the finally block below clears it.
+			await Task.Yield();
 			var session = _host.Session ?? throw new PhoneFilesException("closed");
 			var dest = CachePath(it.File);
 			SecureFiles.EnsureDirectory(AppPaths.CacheDir);
@@ -187,8 +190,9 @@ public sealed class PhoneFilesManager
 			var path = await session.FetchPhoneFileAsync(it.File, dest, progress, CancellationToken.None);
 			it.CachedPath = path;
 			// Ready also needs Storage, so a fetch counts as done only once the storage provider
-			// resolves the path.
-			it.Storage = await top!.StorageProvider.TryGetFileFromPathAsync(path);
+			// resolves the path; without a top-level the main window's provider does.
+			if ((top ?? _host.MainWindow)?.StorageProvider is { } provider)
+				it.Storage = await provider.TryGetFileFromPathAsync(path);
 			return path;
 		}
 		catch (Exception e)

@@ -126,13 +126,19 @@ internal static class WebcamSelfTest
             // Needs 20 decoded frames per second on average (20 s → 400) and at least 3
             // placeholder frames in 1.5 s.
             bool ok = error.Length == 0 && decoded >= seconds * 20 && afterStop >= 3;
-            Log($"{(ok ? "SELFTEST OK" : "SELFTEST FEHLER")} dekodiert={decoded} geschrieben={written} ersatzbild={afterStop} zustände={string.Join(" ", states)}");
-            // Only a temp folder made here is deleted.
-            if (!Environment.GetEnvironmentVariable("JALRITEC_CONFIG_DIR").IsNonEmpty())
-                try { Directory.Delete(cfg, true); } catch { }
+            // Under the lock, because the phone's state handler may still add to the list.
+            lock (states) Log($"{(ok ? "SELFTEST OK" : "SELFTEST FEHLER")} dekodiert={decoded} geschrieben={written} ersatzbild={afterStop} zustände={string.Join(" ", states)}");
             return ok ? 0 : 1;
         }
-        finally { conn?.Dispose(); }
+        finally
+        {
+            // On every way out, also an early return or an exception, the pipeline with its
+            // camera is released, and only a temp folder made here is deleted.
+            pipe?.Dispose();
+            conn?.Dispose();
+            if (!Environment.GetEnvironmentVariable("JALRITEC_CONFIG_DIR").IsNonEmpty())
+                try { Directory.Delete(cfg, true); } catch { }
+        }
     }
 
     private static bool IsNonEmpty(this string? s) => !string.IsNullOrEmpty(s);

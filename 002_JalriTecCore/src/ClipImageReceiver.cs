@@ -91,7 +91,8 @@ public sealed class ClipImageReceiver
         if (payload.Length != 0)
         {
             try { using var doc = JsonDocument.Parse(payload);
-                  if (doc.RootElement.TryGetProperty("cancel", out var c) &&
+                  if (doc.RootElement.ValueKind == JsonValueKind.Object &&
+                      doc.RootElement.TryGetProperty("cancel", out var c) &&
                       c.ValueKind == JsonValueKind.True) { Reject("cancelled"); return; } }
             catch (JsonException) {}            // kein lesbarer Abbruch — die Prüfungen entscheiden
         }

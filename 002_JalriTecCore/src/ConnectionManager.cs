@@ -34,6 +34,8 @@ public sealed class ConnectionManager : IDisposable
     private readonly Func<string> _downloads;
     private readonly SemaphoreSlim _kick = new(0);
     private readonly CancellationTokenSource _cts = new();
+    /// <summary>The network change handler, kept so that Dispose can remove it again.</summary>
+    private readonly System.Net.NetworkInformation.NetworkAddressChangedEventHandler _netChanged;
     private volatile bool _paused, _userKick;
     private int _attempt;
     private Task? _loop;
@@ -68,14 +70,15 @@ public sealed class ConnectionManager : IDisposable
     {
         _peers = peers; _settings = settings; _key = key; _downloads = downloadsDir;
         // Netzwechsel (WLAN an/aus, neuer Hotspot): sofort suchen.
+        _netChanged = (_, _) =>
+        {
+            // A network change only wakes the search while no session exists. It passes resume
+            // false, so it never lifts a user's Pause.
+            if (Session == null) { Kick(false); }
+        };
         try
         {
-            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += (_, _) =>
-            {
-                // A network change only wakes the search while no session exists. It passes resume
-                // false, so it never lifts a user's Pause.
-                if (Session == null) { Kick(false); }
-            };
+            System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += _netChanged;
         }
         catch
         {
@@ -231,6 +234,8 @@ public sealed class ConnectionManager : IDisposable
             {
                 link.Dispose();
             }
+            // Cancelling ct still ends the loop, after the link is closed.
+            catch { link.Dispose(); throw; }
         }
         return last;
     }
@@ -406,6 +411,7 @@ public sealed class ConnectionManager : IDisposable
                 // A denial aborts at once, since other addresses of the same phone would not help.
                 if (ex is LinkException { Status: StatusDenied }) { throw; }
             }
+            catch { link.Dispose(); throw; }
         }
         // Non-LinkException failures are reported as offline.
         throw last as LinkException ?? new LinkException(StatusOffline, $"{phone.Name} ist nicht erreichbar.");
@@ -471,6 +477,7 @@ public sealed class ConnectionManager : IDisposable
     {
         // Cancelling ends the loop, including any wait in WaitKick.
         _cts.Cancel();
+        try { System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= _netChanged; } catch { }
         Session?.Dispose();
     }
 }

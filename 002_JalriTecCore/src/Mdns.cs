@@ -123,9 +123,10 @@ public static class Mdns
     /// beitreten; null, wenn das nicht geht.</summary>
     private static UdpClient? TryOpenShared()
     {
+        UdpClient? u = null;
         try
         {
-            var u = new UdpClient(AddressFamily.InterNetwork);       // IPv4: mDNS ist dort der Normalzustand
+            u = new UdpClient(AddressFamily.InterNetwork);       // IPv4: mDNS ist dort der Normalzustand
             // Address reuse must be set before Bind, otherwise binding fails while another mDNS
             // responder holds port 5353.
             u.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -136,7 +137,7 @@ public static class Mdns
             u.MulticastLoopback = false;     // unsere eigenen Fragen nicht zurückspiegeln
             return u;
         }
-        catch (SocketException) { return null; }
+        catch (SocketException) { u?.Dispose(); return null; }
     }
 
     private static IEnumerable<IPAddress> LocalIPv4()

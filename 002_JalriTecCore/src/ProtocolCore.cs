@@ -152,9 +152,9 @@ public sealed class Peers
         {
             if (!File.Exists(_peersFile)) return new();
             // A missing or unparsable phones.json reads as no phones, and the next write replaces
-            // it.
+            // it. A file that cannot be read just now throws, so no write replaces the phones in it.
             try { return JsonSerializer.Deserialize<List<Phone>>(File.ReadAllText(_peersFile)) ?? new(); }
-            catch { return new(); }
+            catch (JsonException) { return new(); }
         }
     }
 

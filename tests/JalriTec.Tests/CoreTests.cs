@@ -86,6 +86,10 @@ public class StoreTests : IDisposable
         Assert.Equal(("Pixel", 3), (p.Name, p.Version));
         Assert.Equal(u, peers.GetKeys(pub)!.UnlockKey);
         Assert.Equal(b, peers.GetKeys(pub)!.BeaconKey);
+        // A phones file that cannot be read just now fails the save instead of dropping the phones in it.
+        using (File.Open(Path.Combine(_dir, "phones.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => peers.Save(Convert.ToBase64String(Crypto.PublicBytes(Crypto.NewKeyPair())), "Zweites", "127.0.0.1:8787"));
+        Assert.Equal(u, peers.GetKeys(pub)!.UnlockKey);
         peers.Remove(pub);
         Assert.Empty(peers.All());
 

@@ -98,6 +98,17 @@ public sealed class FileTests : IAsyncLifetime
         await HeadlessApp.Run(() => files.SaveToDownloadsAsync(foto, Host.MainWindow));
         Assert.Equal(original, File.ReadAllBytes(target));
         Assert.Equal("Gespeichert: Kamera.jpg (Downloads/JalriTec)", Host.Activity);
+
+        // A fetch that fails at once, with no phone connected, does not stick to the file; a later one works, also with no window given.
+        var note = items.Single(i => i.File.Name == "Notiz.txt");
+        Host.Connection.Pause();
+        await HeadlessApp.Until(() => Host.Session == null);
+        await HeadlessApp.Run(() => files.OpenAsync(note, Host.MainWindow));
+        Assert.Null(note.CachedPath);
+        Host.Connection.Kick();
+        await HeadlessApp.Until(() => Host.Session is { Caps: not null });
+        await HeadlessApp.Run(() => files.OpenAsync(note, null));
+        Assert.True(note.Ready);
     }
 }
 

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using JalriTec.Core;
@@ -141,6 +142,15 @@ public class NotificationSmsAndCallTests
             await phone.WaitForAsync("SMS sent to +491701234567: \"Hallo neu\"", Wait);
             await HeadlessApp.Until(() => C<TextBlock>(w, "ThreadTitle").Text == "+491701234567" &&
                                           C<StackPanel>(w, "MessageList").Children.Count == 1 && C<ListBox>(w, "ThreadList").Items.Count == 3);
+            // Enter twice while the first send is still out sends the message once.
+            await HeadlessApp.Run(() =>
+            {
+                var box = C<TextBox>(w, "ComposeBox");
+                box.Text = "Nur einmal";
+                for (var i = 0; i < 2; i++) box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            });
+            await HeadlessApp.Until(() => C<TextBlock>(w, "SendStatus").Text == "Gesendet." && C<StackPanel>(w, "MessageList").Children.Count == 2);
+            Assert.Single(phone.Lines, l => l.Contains("SMS sent to +491701234567: \"Nur einmal\""));
 
             phone.Execute("sms +4915112345678 Wo bist du?");
             await PickAsync("Unterhaltung öffnen (Anna Berger)",

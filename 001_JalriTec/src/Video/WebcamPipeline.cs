@@ -64,7 +64,13 @@ public sealed class WebcamPipeline : IDisposable
         _keepAlive = new Timer(_ => KeepAlive(), null, 100, 100);
     }
 
-    public void Config(byte[] csd) => _queue.TryAdd((default, csd));
+    public void Config(byte[] csd)
+    {
+        // Guarded like Frame: codec data that arrives after disposal is dropped.
+        if (_disposed || _queue.IsAddingCompleted) return;
+        try { _queue.TryAdd((default, csd)); }
+        catch (InvalidOperationException) { }
+    }
 
     public void Frame(ReadOnlyMemory<byte> data)
     {

@@ -179,15 +179,16 @@ public class MirrorWindow : Window
             try
             {
                 link = await _host.Connection.OpenMirrorLinkAsync(_phone, CancellationToken.None);
-                _ownsLink = true;
             }
             catch (Exception ex)
             {
                 _overlay.Text = ex.Message;
                 return;
             }
-            // The window closed during the await, so the link opened for it is disposed.
-            if (_closed) { link.Dispose(); return; }
+            // The window closed, or a shared control session was attached, during the await, so
+            // the link opened for it is disposed.
+            if (_closed || _link != null) { link.Dispose(); return; }
+            _ownsLink = true;
         }
 
         // _link and the queue must be set before the decode thread starts and before the events

@@ -72,7 +72,8 @@ public class SmsWindow : Window
             if (e.Key == Key.Enter && !e.KeyModifiers.HasFlag(KeyModifiers.Shift))
             {
                 e.Handled = true;
-                await SendAsync();
+                // SendAsync disables the button while a send is out, so a second Enter waits too.
+                if (SendButton.IsEnabled) await SendAsync();
             }
         };
 
@@ -285,9 +286,10 @@ public class SmsWindow : Window
         SendButton.IsEnabled = false;
         SendStatus.Text = "Sende …";
         // In an open conversation the bubble appears before the phone answers. On success the
-        // reload rebuilds the list from the phone.
+        // reload rebuilds the list from the phone; on failure the bubble is taken out again.
+        Control? pending = null;
         if (!_composeNew)
-            MessageList.Children.Add(Bubble(body, true, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+            MessageList.Children.Add(pending = Bubble(body, true, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
         var r = await session.SendSmsAsync(to, body);
         SendButton.IsEnabled = true;
         if (r.Ok)
@@ -303,6 +305,7 @@ public class SmsWindow : Window
         }
         else
         {
+            if (pending != null) MessageList.Children.Remove(pending);
             SendStatus.Text = "Nicht gesendet: " + (r.Error ?? "unbekannter Fehler");
         }
         Dispatcher.UIThread.Post(() => MessageScroll.ScrollToEnd(), DispatcherPriority.Background);

@@ -265,7 +265,9 @@ public sealed class WebcamWindow : Window
         // 12 give a slider at 10.
         _zoom.Minimum = phone is { ZoomMin: > 0 } ? phone.ZoomMin : 1;
         _zoom.Maximum = Math.Max(_zoom.Minimum, phone?.ZoomMax ?? 1);
-        _zoom.Value = Math.Clamp(phone?.Zoom ?? 1, _zoom.Minimum, _zoom.Maximum);
+        // While a slider change waits for its debounce timer, the phone's older zoom does not
+        // replace it.
+        if (_zoomTimer is not { IsEnabled: true }) _zoom.Value = Math.Clamp(phone?.Zoom ?? 1, _zoom.Minimum, _zoom.Maximum);
         _zoom.IsEnabled = streaming && _zoom.Maximum > _zoom.Minimum;
         _torch.IsChecked = phone?.Torch ?? false;
         _torch.IsEnabled = streaming && (phone?.HasTorch ?? false);

@@ -97,7 +97,7 @@ public sealed class BluezProximity : IProximitySource, IDisposable
 
             await RefreshAsync().ConfigureAwait(false);
         }
-        catch (Exception) { _conn = null; }
+        catch (Exception) { _conn?.Dispose(); _conn = null; }
     }
 
     /// <summary>GetManagedObjects で現在の状態を取る(購読前からある端末の分)。</summary>
@@ -219,17 +219,19 @@ public sealed class BluezProximity : IProximitySource, IDisposable
         }
         finally
         {
-            // Discovery is stopped only when the caller did not already want it, and the stop runs
-            // in the background.
-            if (!wasWanted) { _wantScan = false; _ = ApplyScanAsync(); }
+            // Discovery is stopped only when neither the caller before the scan nor SetScan
+            // meanwhile wanted it, and the stop runs in the background.
+            if (!wasWanted && !_scanSet) { _wantScan = false; _ = ApplyScanAsync(); }
         }
     }
 
     /// <summary>走査の希望。アダプタの実際の状態とは別に持つ。</summary>
     private bool _wantScan;
+    /// <summary>The background scan wish last given to SetScan, which a finished ScanAsync keeps.</summary>
+    private bool _scanSet;
     private bool _scanning;
 
-    public void SetScan(bool on) { _wantScan = on; _ = ApplyScanAsync(); }
+    public void SetScan(bool on) { _scanSet = on; _wantScan = on; _ = ApplyScanAsync(); }
 
     /// <summary>
     /// 希望とアダプタの状態(Powered・Discovering)を突き合わせ、噛み合わなければ直す。
