@@ -1,30 +1,5 @@
 namespace JalriTec.Core;
 
-/// <summary>Rahmentypen der Verbindungsschicht unter den Namen, die LinkClient nutzt (Werte aus <see cref="Protocol"/>).</summary>
-public static class Frame
-{
-    public const int Hello = Protocol.THello;
-    public const int VideoConfig = Protocol.TVideoConfig;
-    public const int VideoPacket = Protocol.TVideo;
-    public const int Resume = Protocol.TDevice;
-    public const int Ping = Protocol.TPing;
-    public const int Pong = Protocol.TPong;
-    public const int PairConfirm = Protocol.TPairResult;
-    public const int Touch = Protocol.TTouch;
-    public const int Key = Protocol.TKey;
-    public const int Scroll = Protocol.TScroll;
-    public const int Text = Protocol.TText;
-    public const int Control = Protocol.TControl;
-    public const int ClipboardText = Protocol.TClipboard;
-    public const int SetClipboard = Protocol.TClipboard;
-    public const int FileStart = Protocol.TFileOpen;
-    public const int FileData = Protocol.TFileChunk;
-    public const int FileEnd = Protocol.TFileClose;
-    public const int FileResult = Protocol.TFileResult;
-    public const int AudioConfig = Protocol.TAudioConfig;
-    public const int AudioPacket = Protocol.TAudio;
-}
-
 /// <summary>Antwortstatus des Handschlags: positive Werte vom Handy (Protocol.St*), negative von dieser Schicht.</summary>
 public enum HandshakeStatus
 {

@@ -194,7 +194,7 @@ public sealed class LinkClient : IDisposable
             f = await ReadFrameAsync(ct).ConfigureAwait(false);
         }
         catch (EndOfStreamException) { throw new LinkException(-12, "Kopplung am Handy abgelehnt oder abgebrochen."); }
-        if (f.type != Frame.PairConfirm || f.payload is not [1])
+        if (f.type != Protocol.TPairResult || f.payload is not [1])
             throw new LinkException(-12, "Kopplung am Handy abgelehnt – der Vergleichscode stimmte nicht.");
     }
 
@@ -257,7 +257,7 @@ public sealed class LinkClient : IDisposable
         _sendCounter = _recvCounter = 1;
         Version = 1;
         StartWriter();
-        Send(Frame.Ping, []);
+        Send(Protocol.TPing, []);
     }
 
     private async Task<byte[]> ReadKeyAsync(CancellationToken ct)
@@ -324,7 +324,7 @@ public sealed class LinkClient : IDisposable
                     Close("Das Handy antwortet nicht mehr.");
                     return;
                 }
-                Send(Frame.Ping, []);
+                Send(Protocol.TPing, []);
             }
         }
         catch (OperationCanceledException) { }
@@ -370,17 +370,17 @@ public sealed class LinkClient : IDisposable
     {
         switch (type)
         {
-            case Frame.Ping:
-                Send(Frame.Pong, []); // Antwort, nicht direkt senden – Serialisierung im Writer
+            case Protocol.TPing:
+                Send(Protocol.TPong, []); // Antwort, nicht direkt senden – Serialisierung im Writer
                 break;
-            case Frame.Pong:
+            case Protocol.TPong:
                 break;
-            case Frame.Hello:
-            case Frame.Resume:
+            case Protocol.THello:
+            case Protocol.TDevice:
                 ParseHello(payload);
                 DeviceChanged?.Invoke();
                 break;
-            case Frame.VideoConfig:
+            case Protocol.TVideoConfig:
             {
                 // Payload: 4-byte big-endian JSON length, JSON with width and height, and the
                 // codec config in the remaining bytes.
@@ -392,25 +392,25 @@ public sealed class LinkClient : IDisposable
                 VideoConfig?.Invoke(DeviceWidth, DeviceHeight, config);
                 break;
             }
-            case Frame.VideoPacket:
+            case Protocol.TVideo:
                 // Byte 0 is the key flag (1 = key), bytes 1–8 are skipped, and the data starts at
                 // byte 9. A 9-byte payload yields an empty packet.
                 if (payload.Length >= 9)
                     VideoPacket?.Invoke(payload[9..], payload[0] == 1);
                 break;
-            case Frame.ClipboardText:
+            case Protocol.TClipboard:
                 ClipboardReceived?.Invoke(Encoding.UTF8.GetString(payload));
                 break;
-            case Frame.AudioConfig:
+            case Protocol.TAudioConfig:
             {
                 var d = JsonDocument.Parse(Encoding.UTF8.GetString(payload)).RootElement;
                 AudioConfig?.Invoke(d.GetProperty("rate").GetInt32(), d.GetProperty("channels").GetInt32());
                 break;
             }
-            case Frame.AudioPacket:
+            case Protocol.TAudio:
                 AudioPacket?.Invoke(payload);
                 break;
-            case Frame.FileResult:
+            case Protocol.TFileResult:
             {
                 var d = JsonDocument.Parse(Encoding.UTF8.GetString(payload)).RootElement;
                 // Only a JSON true counts as success; a missing field or any other kind means
@@ -437,9 +437,9 @@ public sealed class LinkClient : IDisposable
         if (doc.TryGetProperty("height", out var h)) DeviceHeight = h.GetInt32();
     }
 
-    public void RequestKeyframe() => SendJson(Frame.Control, new { keyframe = true });
-    public void NavKey(string key) => SendJson(Frame.Control, new { key });
-    public void SetVideo(bool on) => SendJson(Frame.Control, new { video = on });
+    public void RequestKeyframe() => SendJson(Protocol.TControl, new { keyframe = true });
+    public void NavKey(string key) => SendJson(Protocol.TControl, new { key });
+    public void SetVideo(bool on) => SendJson(Protocol.TControl, new { video = on });
 
     // ----- Eingabe -----
 
@@ -451,7 +451,7 @@ public sealed class LinkClient : IDisposable
         BinaryPrimitives.WriteSingleBigEndian(p.AsSpan(4), x);
         BinaryPrimitives.WriteSingleBigEndian(p.AsSpan(8), y);
         BinaryPrimitives.WriteSingleBigEndian(p.AsSpan(12), pressure);
-        Send(Frame.Touch, p);
+        Send(Protocol.TTouch, p);
     }
 
     public void Key(int action, int keyCode, int meta)
@@ -461,7 +461,7 @@ public sealed class LinkClient : IDisposable
         BinaryPrimitives.WriteInt32BigEndian(p, action);
         BinaryPrimitives.WriteInt32BigEndian(p.AsSpan(4), keyCode);
         BinaryPrimitives.WriteInt32BigEndian(p.AsSpan(8), meta);
-        Send(Frame.Key, p);
+        Send(Protocol.TKey, p);
     }
 
     public void Scroll(float x, float y, float h, float v)
@@ -471,23 +471,23 @@ public sealed class LinkClient : IDisposable
         BinaryPrimitives.WriteSingleBigEndian(p.AsSpan(4), y);
         BinaryPrimitives.WriteSingleBigEndian(p.AsSpan(8), h);
         BinaryPrimitives.WriteSingleBigEndian(p.AsSpan(12), v);
-        Send(Frame.Scroll, p);
+        Send(Protocol.TScroll, p);
     }
 
-    public void Text(string text) => Send(Frame.Text, Encoding.UTF8.GetBytes(text));
-    public void SetClipboard(string text) => Send(Frame.SetClipboard, Encoding.UTF8.GetBytes(text));
+    public void Text(string text) => Send(Protocol.TText, Encoding.UTF8.GetBytes(text));
+    public void SetClipboard(string text) => Send(Protocol.TClipboard, Encoding.UTF8.GetBytes(text));
 
     // ----- Handy-Optionen -----
-    public void SetAwake(bool awake) => SendJson(Frame.Control, new { awake });
-    public void SetAudio(bool on) => SendJson(Frame.Control, new { audio = on });
-    public void SetQuality(int maxSize, int bitrate) => SendJson(Frame.Control, new { maxSize, bitrate });
+    public void SetAwake(bool awake) => SendJson(Protocol.TControl, new { awake });
+    public void SetAudio(bool on) => SendJson(Protocol.TControl, new { audio = on });
+    public void SetQuality(int maxSize, int bitrate) => SendJson(Protocol.TControl, new { maxSize, bitrate });
 
     // ----- Dateien -----
 
     public async Task SendFileAsync(string path, IProgress<double>? progress, CancellationToken ct)
     {
         var fi = new FileInfo(path);
-        SendJson(Frame.FileStart, new { name = fi.Name, size = fi.Length });
+        SendJson(Protocol.TFileOpen, new { name = fi.Name, size = fi.Length });
         await using var fs = File.OpenRead(path);
         var buf = new byte[64 * 1024];
         long sent = 0;
@@ -498,12 +498,12 @@ public sealed class LinkClient : IDisposable
             await WaitForQueueAsync(ct).ConfigureAwait(false);
             // The range creates a copy, so reusing buf does not change chunks that are still
             // queued.
-            Send(Frame.FileData, buf[..read]);
+            Send(Protocol.TFileChunk, buf[..read]);
             sent += read;
             // Guards the division when the recorded size is 0.
             progress?.Report(fi.Length == 0 ? 1 : (double)sent / fi.Length);
         }
-        Send(Frame.FileEnd, []);
+        Send(Protocol.TFileClose, []);
     }
 
     /// <summary>Wartet, bis die sendende Schicht nicht blockiert (einfache Rückstau-Bremse).</summary>
@@ -541,7 +541,7 @@ public sealed class LinkClient : IDisposable
     public async Task FlushAsync(TimeSpan timeout)
     {
         var end = DateTime.UtcNow + timeout;
-        // The channel count is checked too, because empty frames such as Ping or FileEnd add no
+        // The channel count is checked too, because empty frames such as TPing or TFileClose add no
         // bytes.
         while (Interlocked.Read(ref _queuedBytes) > 0 || (_out?.Reader.Count ?? 0) > 0)
         {

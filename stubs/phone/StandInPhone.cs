@@ -304,7 +304,7 @@ public sealed partial class StandInPhone : IDisposable
                 File.WriteAllText(StatePath("pcs.json"), JsonSerializer.Serialize(_pcs));
             }
         }
-        link.Send(Frame.PairConfirm, [(byte)(ok ? 1 : 0)]);
+        link.Send(Protocol.TPairResult, [(byte)(ok ? 1 : 0)]);
         if (!ok) { link.Close("pairing refused"); return "pairing refused"; }
         link.BeginSession();
         return "pairing confirmed, PC remembered";
