@@ -205,7 +205,7 @@ public sealed class LinkClient : IDisposable
     {
         string msg = (HandshakeStatus)status switch
         {
-            HandshakeStatus.Version => phoneVersion > Protocol.Hello3Version
+            HandshakeStatus.Version => phoneVersion > Protocol.Version
                 ? "Das Handy nutzt ein neueres JalriTec-Protokoll – bitte JalriTec auf dem PC aktualisieren."
                 : "Das Handy nutzt ein älteres JalriTec-Protokoll – bitte ViseOS auf dem Handy aktualisieren.",
             HandshakeStatus.NotPaired => "Dieser PC ist am Handy nicht (mehr) gekoppelt. Bitte am Handy „PC koppeln“ tippen und den Code hier eingeben.",
@@ -227,7 +227,7 @@ public sealed class LinkClient : IDisposable
         using (var m = new MemoryStream())
         {
             m.Write(Protocol.Magic);
-            WriteInt(m, Protocol.HelloVersion);
+            WriteInt(m, Protocol.LegacyVersion);
             WriteInt(m, 2);
             WriteInt(m, ourPub.Length);
             m.Write(ourPub);
@@ -241,7 +241,7 @@ public sealed class LinkClient : IDisposable
         if (!hdr.AsSpan().SequenceEqual(Protocol.Magic))
             throw new LinkException((int)HandshakeStatus.Malformed, "Kein JalriTec-Gerät.");
         int proto = ReadInt(await ReadExactAsync(4, ct).ConfigureAwait(false));
-        if (proto != Protocol.HelloVersion)
+        if (proto != Protocol.LegacyVersion)
             throw StatusError((int)HandshakeStatus.Version, proto);
         int klen = ReadInt(await ReadExactAsync(4, ct).ConfigureAwait(false));
         // The v1 key length must be between 1 and 1024 bytes.

@@ -10,10 +10,6 @@ public static class Protocol
     public const int Version = 3;
     public const int MirrorVersion = 2;
     public const int LegacyVersion = 1;
-    /// <summary>Versionsfeld des v1-Handschlags.</summary>
-    public const int HelloVersion = LegacyVersion;
-    /// <summary>Höchste Version des v3-Handschlags, die dieser PC spricht.</summary>
-    public const int Hello3Version = Version;
 
     public static readonly byte[] Magic = { 0x56, 0x4C, 0x4E, 0x4B }; // "VLNK"
     public static readonly byte[] TranscriptLabel =
