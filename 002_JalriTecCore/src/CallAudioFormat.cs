@@ -10,5 +10,5 @@ public sealed record CallAudioFormat(string Codec, int Rate, int Channels, int F
     /// Codec comparison is ordinal and case-sensitive, so "PCM16" is not supported.
     /// </summary>
     public bool Supported =>
-        Codec == "pcm16" && Rate == 16000 && Channels == 1 && FrameMs == 20;
+        Codec == "pcm16" && Rate == Protocol.CallRate && Channels == 1 && FrameMs == Protocol.CallFrameMs;
 }

@@ -32,16 +32,16 @@ public sealed class ClipImageReceiver
     {
         switch (type)
         {
-            case 70: Open(payload); return true;
+            case Protocol.TClipImageOpen: Open(payload); return true;
             // Chunks count only while a header is open. After any rejection the buffer is null, so
             // the rest of that image's chunks are silently dropped.
-            case 71:
+            case Protocol.TClipImageChunk:
                 // Bytes zählen, bevor sie Platz nehmen: mehr als angekündigt
                 // wird am Eintritt verwehrt, nicht am Ende
                 if (_buf != null && _buf.Length + payload.Length > _size) Reject("size");
                 else                                                       _buf?.Write(payload);
                 return true;
-            case 72: Close(payload); return true;
+            case Protocol.TClipImageClose: Close(payload); return true;
             default: return false;
         }
     }
@@ -74,7 +74,7 @@ public sealed class ClipImageReceiver
             Reject("bad-request"); return;
         }
         if (_mime is not ("image/png" or "image/jpeg")) Reject("mime");
-        else if (_size is <= 0 or > 8 * 1024 * 1024) Reject("size");
+        else if (_size is <= 0 or > Protocol.ClipImageMax) Reject("size");
         // Der Hash muss als 64 Hex-Zeichen dastehen
         else if (_hash.Length != 64 || !_hash.All(Uri.IsHexDigit)) Reject("bad-request");
         else                                                       _buf = new MemoryStream((int)_size);

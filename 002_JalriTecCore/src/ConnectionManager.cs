@@ -57,7 +57,7 @@ public sealed class ConnectionManager : IDisposable
 
     /// <summary>Findet Handys im Netz (mDNS); austauschbar.</summary>
     public Func<CancellationToken, Task<IReadOnlyList<MdnsService>>> Discover { get; set; } =
-        static ct => Mdns.BrowseAsync("_jalritec._tcp.local", TimeSpan.FromSeconds(1.5), ct);
+        static ct => Mdns.BrowseAsync(Protocol.MdnsService, TimeSpan.FromSeconds(1.5), ct);
 
     /// <summary>Rahmenzeit für jeden Verbindungsversuch.</summary>
     public TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(5);

@@ -142,7 +142,7 @@ public static class Crypto
     public static long BeaconWindow(DateTimeOffset now)
     {
         // 1_700_000_000 s → window 56_666_666. The token changes every 30 s.
-        return now.ToUnixTimeSeconds() / 30;
+        return now.ToUnixTimeSeconds() / Protocol.BeaconWindowSeconds;
     }
 
     /// <summary>Das 16-Byte-Token zu einem Fenster des Herzschlag-Schlüssels.</summary>
@@ -151,7 +151,7 @@ public static class Crypto
         var w = new byte[8];
         BinaryPrimitives.WriteInt64BigEndian(w, window);
         // The window is encoded as 8 bytes big-endian, and the HMAC is cut to its first 16 bytes.
-        return Hmac(beaconKey, w)[..16];
+        return Hmac(beaconKey, w)[..Protocol.BeaconTokenLen];
     }
 
     /// <summary>Die <c>manufacturerData</c> zum Fenster: 2-Byte-Präfix + 16-Byte-Token.</summary>

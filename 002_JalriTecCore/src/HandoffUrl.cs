@@ -14,7 +14,7 @@ public static class HandoffUrl
     /// </summary>
     public static bool IsAllowed(string url)
     {
-        if (string.IsNullOrEmpty(url) || url.Length > 4096) return false;
+        if (string.IsNullOrEmpty(url) || url.Length > Protocol.HandoffUrlMax) return false;
         foreach (var c in url)
             if (c <= 32 || c == 127 || char.IsWhiteSpace(c) || char.IsControl(c)) return false;
         int schemeLen;

@@ -42,9 +42,9 @@ public sealed class IncomingFiles : IDisposable
     {
         switch (type)
         {
-            case 26: Open(payload); return true;
-            case 27: Chunk(payload); return true;
-            case 28: Close(payload); return true;
+            case Protocol.TFileOpen: Open(payload); return true;
+            case Protocol.TFileChunk: Chunk(payload); return true;
+            case Protocol.TFileClose: Close(payload); return true;
             default: return false;
         }
     }
@@ -167,7 +167,7 @@ public sealed class IncomingFiles : IDisposable
         if (_error is not null) DropPart();
         // The ACK goes out before any event. On success it names the final file, which can differ
         // from the sent name.
-        _sendJson(29, _error is null ? new { ok = true, name = Path.GetFileName(finalPath) }
+        _sendJson(Protocol.TFileResult, _error is null ? new { ok = true, name = Path.GetFileName(finalPath) }
                                     : new { ok = false, name = _name, error = _error });
         if (_req is int req2)
         {

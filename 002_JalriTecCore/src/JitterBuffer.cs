@@ -28,9 +28,9 @@ public sealed class JitterBuffer
     public void Push(byte[] frame)
     {
         // Every frame is padded with zeros or cut to exactly 640 bytes.
-        if (frame.Length != 640)
+        if (frame.Length != Protocol.CallFrameBytes)
         {
-            var padded = new byte[640];
+            var padded = new byte[Protocol.CallFrameBytes];
             Array.Copy(frame, padded, Math.Min(frame.Length, padded.Length));
             frame = padded;
         }
@@ -57,7 +57,7 @@ public sealed class JitterBuffer
             // While buffering, silence is returned until Target frames are queued.
             if (_buffering)
             {
-                if (_q.Count < Target) return new byte[640];
+                if (_q.Count < Target) return new byte[Protocol.CallFrameBytes];
                 _buffering = false;
             }
             // On underrun, buffering restarts and Target grows by one, up to MaxFrames.
@@ -74,7 +74,7 @@ public sealed class JitterBuffer
                     _concealed = true;
                     return Attenuate(_last);
                 }
-                return new byte[640];
+                return new byte[Protocol.CallFrameBytes];
             }
             _concealed = false;
             var frame = _q.Dequeue();

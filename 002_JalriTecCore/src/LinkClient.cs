@@ -20,9 +20,9 @@ public sealed class LinkClient : IDisposable
     private int _closed;
 
     public int Version { get; private set; }
-    public bool Legacy => Version == 1;
+    public bool Legacy => Version == Protocol.LegacyVersion;
     /// <summary>Gekoppelt: Companion-Track + Steuerung (v3). v2 = nur Spiegeln, bis das Handy aktualisiert ist.</summary>
-    public bool Companion => Version >= 3;
+    public bool Companion => Version >= Protocol.Version;
     public byte[] PhonePublic { get; private set; } = [];
     public string Sas { get; private set; } = "";
     public string DeviceName { get; private set; } = "";
@@ -61,17 +61,17 @@ public sealed class LinkClient : IDisposable
         await OpenAsync(host, port, ct).ConfigureAwait(false);
         try
         {
-            await HandshakeAsync(3, ourKey, pairCode, expectedPhoneKey, ct).ConfigureAwait(false);
+            await HandshakeAsync(Protocol.Version, ourKey, pairCode, expectedPhoneKey, ct).ConfigureAwait(false);
         }
-        catch (LinkException e) when (e is { Status: (int)HandshakeStatus.Version, PhoneVersion: 2 })
+        catch (LinkException e) when (e is { Status: (int)HandshakeStatus.Version, PhoneVersion: Protocol.MirrorVersion })
         {
             // Callers that need control features can refuse the mirror-only fallback and get their
             // own status.
             if (!allowMirrorFallback)
-                throw new LinkException(-14,
+                throw new LinkException(LinkException.NeedsPhoneUpdate,
                     "Das Handy kann nur Spiegeln. Für Benachrichtigungen, SMS, Hotspot und Co. bitte ViseOS auf dem Handy aktualisieren.");
             await ReopenAsync(host, port, ct).ConfigureAwait(false);
-            await HandshakeAsync(2, ourKey, pairCode, expectedPhoneKey, ct).ConfigureAwait(false);
+            await HandshakeAsync(Protocol.MirrorVersion, ourKey, pairCode, expectedPhoneKey, ct).ConfigureAwait(false);
         }
         catch (LinkException e) when (e is { Status: (int)HandshakeStatus.Closed } && pairCode is null && allowMirrorFallback)
         {
@@ -109,7 +109,7 @@ public sealed class LinkClient : IDisposable
         var e = TestEphemeral ?? eph!;
         var sc = Crypto.PublicBytes(ourKey);
         var ec = Crypto.PublicBytes(e);
-        var nc = TestNonce ?? RandomNumberGenerator.GetBytes(32);
+        var nc = TestNonce ?? RandomNumberGenerator.GetBytes(Protocol.NonceLen);
         // A code makes this a pairing attempt; without one, the phone treats it as a reconnect of
         // a PC it already knows.
         int role = pairCode != null ? Protocol.RolePair : Protocol.RoleConnect;
@@ -139,7 +139,7 @@ public sealed class LinkClient : IDisposable
 
         var sp = await ReadKeyAsync(ct).ConfigureAwait(false);
         var ep = await ReadKeyAsync(ct).ConfigureAwait(false);
-        var np = await ReadExactAsync(32, ct).ConfigureAwait(false);
+        var np = await ReadExactAsync(Protocol.NonceLen, ct).ConfigureAwait(false);
 
         // The pin is checked before ConfirmC is sent, so a phone with a different key never
         // receives our confirmation.
@@ -170,7 +170,7 @@ public sealed class LinkClient : IDisposable
         if (final != (int)HandshakeStatus.Ok)
             throw StatusError(final, phoneVersion);
         // Das Handy beweist umgekehrt, dass es den Code kennt (und nicht nur zuhört).
-        var confirmP = await ReadExactAsync(32, ct).ConfigureAwait(false);
+        var confirmP = await ReadExactAsync(Protocol.ConfirmLen, ct).ConfigureAwait(false);
         if (!Crypto.Same(confirmP, keys.ConfirmP))
             throw new LinkException((int)HandshakeStatus.Malformed, "Das Handy konnte sich nicht ausweisen – Verbindung abgebrochen.");
 
@@ -193,9 +193,9 @@ public sealed class LinkClient : IDisposable
         {
             f = await ReadFrameAsync(ct).ConfigureAwait(false);
         }
-        catch (EndOfStreamException) { throw new LinkException(-12, "Kopplung am Handy abgelehnt oder abgebrochen."); }
+        catch (EndOfStreamException) { throw new LinkException(LinkException.PairRejected, "Kopplung am Handy abgelehnt oder abgebrochen."); }
         if (f.type != Protocol.TPairResult || f.payload is not [1])
-            throw new LinkException(-12, "Kopplung am Handy abgelehnt – der Vergleichscode stimmte nicht.");
+            throw new LinkException(LinkException.PairRejected, "Kopplung am Handy abgelehnt – der Vergleichscode stimmte nicht.");
     }
 
     public static LinkException KeyMismatch() => new((int)HandshakeStatus.KeyMismatch,
@@ -255,7 +255,7 @@ public sealed class LinkClient : IDisposable
         // v1 uses one key for both directions, and its counters start at 1.
         _sendKey = _recvKey = key;
         _sendCounter = _recvCounter = 1;
-        Version = 1;
+        Version = Protocol.LegacyVersion;
         StartWriter();
         Send(Protocol.TPing, []);
     }
@@ -609,7 +609,7 @@ public sealed class LinkClient : IDisposable
         int len = ReadInt(await ReadExactAsync(4, ct).ConfigureAwait(false));
         // Lengths of 16 or less, and lengths above 4 MiB (4,194,304 bytes), are rejected before
         // the buffer is allocated.
-        if (len is <= 16 or > 4 * 1024 * 1024)
+        if (len is <= 16 or > Protocol.MaxFrame)
             throw new IOException($"Ungültige Rahmenlänge {len}.");
         var nonceBytes = await ReadExactAsync(8, ct).ConfigureAwait(false);
         long nonce = BinaryPrimitives.ReadInt64BigEndian(nonceBytes);
