@@ -320,7 +320,7 @@ public static class Mdns
             var srv = records.LastOrDefault(r => r.Type == TypeSrv && r.Name.Equals(inst, StringComparison.OrdinalIgnoreCase));
             // For several SRV records of one instance, the last received wins, like TXT below.
             if (srv is null) continue;                          // ohne SRV gibt's keinen Ort zum Hinfahren
-            var txt = (IReadOnlyDictionary<string, string>?)records.LastOrDefault(r => r.Type == TypeTxt && r.Name.Equals(inst, StringComparison.OrdinalIgnoreCase))?.Txt
+            var txt = records.LastOrDefault(r => r.Type == TypeTxt && r.Name.Equals(inst, StringComparison.OrdinalIgnoreCase))?.Txt
                       ?? new Dictionary<string, string>();
             // IPv4 (A) vor IPv6 (AAAA).
             var addrs = records

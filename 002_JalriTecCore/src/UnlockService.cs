@@ -182,15 +182,13 @@ public sealed class UnlockService
             return Serialize(UnlockResult.Fail("bad-request"));
         }
 
-        string response = op switch
+        return op switch
         {
             "status" => JsonSerializer.Serialize(Status()),
             "auto" => Serialize(await AutoAsync(host, ct).ConfigureAwait(false)),
             "confirm" => Serialize(await ConfirmAsync(host, ct).ConfigureAwait(false)),
             _ => Serialize(UnlockResult.Fail("bad-request"))
         };
-
-        return response;
     }
 
     /// <summary>
