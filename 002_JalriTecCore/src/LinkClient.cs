@@ -526,14 +526,14 @@ public sealed class LinkClient : IDisposable
 
     public void Send(int type, byte[] payload)
     {
-        var del = _out; // lokale Referenz: Close() schließt den Schreibkanal nebenbei
+        var channel = _out; // lokale Referenz: Close() schließt den Schreibkanal nebenbei
         // Frames are silently dropped before the writer exists and after close.
-        if (del is null || IsClosed) return;
+        if (channel is null || IsClosed) return;
         // Counting before the write keeps the writer's decrement from ever running before the
         // increment.
         Interlocked.Add(ref _queuedBytes, payload.Length);
         // An unbounded channel only refuses writes once it is completed, so the count is undone.
-        if (!del.Writer.TryWrite((type, payload)))
+        if (!channel.Writer.TryWrite((type, payload)))
             Interlocked.Add(ref _queuedBytes, -payload.Length);
     }
 
