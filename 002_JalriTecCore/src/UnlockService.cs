@@ -302,7 +302,7 @@ public sealed partial class UnlockSocketServer : IDisposable
             if (peer != geteuid()) return;
             using var stream = new NetworkStream(client, ownsSocket: false);
             var buf = new List<byte>(256);
-            var one = new byte[1024];
+            var chunk = new byte[1024];
             while (!ct.IsCancellationRequested)
             {
                 // Die Frist gilt je Zeile.
@@ -324,10 +324,10 @@ public sealed partial class UnlockSocketServer : IDisposable
                     // before this check ends the connection.
                     if (buf.Count > MaxLine) return; // zu lang
                     int n;
-                    try { n = await stream!.ReadAsync(one, idle.Token).ConfigureAwait(false); }
+                    try { n = await stream!.ReadAsync(chunk, idle.Token).ConfigureAwait(false); }
                     catch (Exception) { return; }
                     if (n <= 0) return;
-                    buf.AddRange(one.AsSpan(0, n).ToArray());
+                    buf.AddRange(chunk.AsSpan(0, n).ToArray());
                 }
 
                 if (line.Length > MaxLine) return;
