@@ -169,10 +169,10 @@ public sealed class IncomingFiles : IDisposable
         // from the sent name.
         _sendJson(Protocol.TFileResult, _error is null ? new { ok = true, name = Path.GetFileName(finalPath) }
                                     : new { ok = false, name = _name, error = _error });
-        if (_req is int req2)
+        if (_req is int req)
         {
-            if (_error is null) Fetched?.Invoke(req2, finalPath!);
-            else FetchFailed?.Invoke(req2, _error);
+            if (_error is null) Fetched?.Invoke(req, finalPath!);
+            else FetchFailed?.Invoke(req, _error);
         }
         else if (_error is null) Completed?.Invoke(finalPath!);
         else Failed?.Invoke(_name, _error);
