@@ -75,10 +75,10 @@ public static class HandoffUrl
         int from = 0;
         while (from < text.Length)
         {
-            var a = text.IndexOf("http://", from, StringComparison.OrdinalIgnoreCase);
-            var b = text.IndexOf("https://", from, StringComparison.OrdinalIgnoreCase);
+            var http = text.IndexOf("http://", from, StringComparison.OrdinalIgnoreCase);
+            var https = text.IndexOf("https://", from, StringComparison.OrdinalIgnoreCase);
             // Takes whichever scheme appears first in the text.
-            var start = a < 0 ? b : b < 0 ? a : Math.Min(a, b);
+            var start = http < 0 ? https : https < 0 ? http : Math.Min(http, https);
             if (start < 0) return null;
             int end = start;
             while (end < text.Length && !char.IsWhiteSpace(text[end])
