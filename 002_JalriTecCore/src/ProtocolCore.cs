@@ -46,12 +46,12 @@ public static class Wire
 /// </summary>
 public sealed class NotificationTracker
 {
-    readonly Dictionary<string, (PhoneNotification N, string Fingerprint)> _all = new();
+    readonly Dictionary<string, (PhoneNotification Notification, string Fingerprint)> _all = new();
 
     public IReadOnlyCollection<PhoneNotification> Current =>
-        _all.Values.Select(v => v.N).ToList();
+        _all.Values.Select(v => v.Notification).ToList();
 
-    public PhoneNotification? Get(string key) => _all.TryGetValue(key, out var v) ? v.N : null;
+    public PhoneNotification? Get(string key) => _all.TryGetValue(key, out var v) ? v.Notification : null;
 
     /// <summary>Track a post. Returns true if the caller should show a desktop ping.</summary>
     public bool Post(PhoneNotification n, bool desktopEnabled)
