@@ -162,12 +162,12 @@ public sealed class ConnectionManager : IDisposable
                 // Eine Sitzung wurde übernommen → weiter warten.
                 if (result is null) { _attempt = 0; continue; }
                 // Wenn es länger nicht klappt, seltener suchen.
-                var wait = result.Value.Item1 == LinkState.NeedsUpdate
+                var wait = result.Value.State == LinkState.NeedsUpdate
                     ? TimeSpan.FromMinutes(5)
                     : TimeSpan.FromSeconds(Math.Min(30, 3 * (1 << Math.Min(_attempt++, 4))));
                 // Backoff is 3·2^n s, capped at 30 s. Attempts 0,1,2,3,4+ wait 3, 6, 12, 24, 30 s,
                 // and a kick resets it. NeedsUpdate waits 5 min.
-                SetState(result.Value.Item1, result.Value.Item2);
+                SetState(result.Value.State, result.Value.Text);
                 await WaitKick(wait, ct).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { break; }
@@ -190,7 +190,7 @@ public sealed class ConnectionManager : IDisposable
     }
 
     /// <returns>null = Sitzung übernommen; sonst Zustand + Begleittext.</returns>
-    private async Task<(LinkState, string)?> TryConnectAsync(Peers.Phone phone, CancellationToken ct)
+    private async Task<(LinkState State, string Text)?> TryConnectAsync(Peers.Phone phone, CancellationToken ct)
     {
         var candidates = await CandidatesAsync(phone, ct).ConfigureAwait(false);
         // This is returned when every candidate fails silently or the list is empty.
