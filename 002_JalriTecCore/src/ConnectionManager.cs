@@ -22,7 +22,7 @@ public sealed class ConnectionManager : IDisposable
     /// that exception carries.
     /// </summary>
     private const int DefaultPort = 8787;
-    public static readonly string UsbHost = AppPaths.LocalAddress ?? "192.168.42.129";
+    public static readonly string UsbHost = AppPaths.LocalAddress ?? Protocol.UsbGateway;
     private const int StatusClosed = 2;
     private const int StatusDenied = -10;
     private const int StatusOffline = -11;
