@@ -23,7 +23,7 @@ public sealed class ConnectionManager : IDisposable
     /// </summary>
     private const int DefaultPort = 8787;
     public static readonly string UsbHost = AppPaths.LocalAddress ?? Protocol.UsbGateway;
-    private const int StatusClosed = 2;
+    private const int StatusNotPaired = 2;
     private const int StatusDenied = -10;
     private const int StatusOffline = -11;
     private const int StatusOutdated = -14;
@@ -220,7 +220,7 @@ public sealed class ConnectionManager : IDisposable
                 link.Dispose();
                 last = (LinkState.Error, e.Message);
             }
-            catch (LinkException e) when (e.Status == StatusClosed)
+            catch (LinkException e) when (e.Status == StatusNotPaired)
             {
                 link.Dispose();
                 // Über die USB-Adresse ohne Meldung weitersuchen.
