@@ -77,7 +77,7 @@ public class MirrorAndWebcamTests
             var texts = w.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
             Assert.Contains(driver.Message, texts);
             Button B(string text) => w.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, text));
-            Assert.Equal(driver.Problem is VirtualCameraProblem.NoPackageManager or VirtualCameraProblem.ModuleMissing, B("Treiber-Assistent öffnen").IsVisible);
+            Assert.Equal(driver.Problem is VirtualCameraProblem.NotInstalled or VirtualCameraProblem.NotLoaded, B("Treiber-Assistent öffnen").IsVisible);
             Assert.False(B("Kamera starten").IsEnabled);
             w.Close();
         });

@@ -28,6 +28,4 @@ public enum VirtualCameraProblem
     OtherDevice,
     /// <summary>Hier nicht unterstützt.</summary>
     Unsupported,
-    // Namen, unter denen das Webcam-Fenster dieselben Gründe liest.
-    ModuleMissing = NotLoaded, NoPackageManager = NotInstalled, NoAccess = OtherDevice,
 }

@@ -250,10 +250,10 @@ public sealed class WebcamWindow : Window
         var driver = w.Driver;
         _driverCard.IsVisible = w.Supported && !driver.Ready && driver.Message.Length > 0;
         _driverText.Text = driver.Message;
-        // Loading is offered for NoAccess and ModuleMissing. The assistant is offered for
-        // NoPackageManager and ModuleMissing.
-        _loadButton.IsVisible = driver.Problem is VirtualCameraProblem.NoAccess or VirtualCameraProblem.ModuleMissing;
-        _assistantButton.IsVisible = driver.Problem is VirtualCameraProblem.NoPackageManager or VirtualCameraProblem.ModuleMissing;
+        // Loading is offered for OtherDevice and NotLoaded. The assistant is offered for
+        // NotInstalled and NotLoaded.
+        _loadButton.IsVisible = driver.Problem is VirtualCameraProblem.OtherDevice or VirtualCameraProblem.NotLoaded;
+        _assistantButton.IsVisible = driver.Problem is VirtualCameraProblem.NotInstalled or VirtualCameraProblem.NotLoaded;
 
         _facing.SelectedIndex = w.Facing == "front" ? 1 : 0;
         _resolution.SelectedIndex = w.OutHeight == 1080 ? 1 : 0;
