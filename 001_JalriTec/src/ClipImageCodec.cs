@@ -24,7 +24,7 @@ public static class ClipImageCodec
             if (sniffed != null)
             {
                 // The limit is 8 MiB = 8,388,608 bytes.
-                if (raw.Length <= 8 * 1024 * 1024)
+                if (raw.Length <= Protocol.ClipImageMax)
                 {
                     // Non-PNG formats pass through with size (0, 0).
                     var (w, h) = PngSize(raw);
@@ -57,12 +57,12 @@ public static class ClipImageCodec
                 var use = resized ?? bmp;
                 using var stream = new MemoryStream();
                 use.Save(stream, new PngBitmapEncoderOptions());
-                if (stream.Length <= 8 * 1024 * 1024)
-                    return new ClipImage("image/png", stream.ToArray(), use.PixelSize.Width, use.PixelSize.Height);
+                if (stream.Length <= Protocol.ClipImageMax)
+                    return new ClipImage(MimePng, stream.ToArray(), use.PixelSize.Width, use.PixelSize.Height);
                 using var jpeg = new MemoryStream();
                 use.Save(jpeg, new JpegBitmapEncoderOptions { Quality = 90 });
-                if (jpeg.Length <= 8 * 1024 * 1024)
-                    return new ClipImage("image/jpeg", jpeg.ToArray(), use.PixelSize.Width, use.PixelSize.Height);
+                if (jpeg.Length <= Protocol.ClipImageMax)
+                    return new ClipImage(MimeJpeg, jpeg.ToArray(), use.PixelSize.Width, use.PixelSize.Height);
             }
             finally { resized?.Dispose(); }
         }
@@ -72,7 +72,7 @@ public static class ClipImageCodec
 
     /// <summary>Breite/Höhe aus der IHDR-Kopfzeile eines PNG (Breite und Höhe je vier Byte big-endian ab
     /// Byte 16), `(0, 0)` falls der Inhalt kein lesbares PNG ist.</summary>
-    public static (int W, int H) PngSize(byte[] d) => d.Length >= 24 && ClipImage.Sniff(d) == "image/png"
+    public static (int W, int H) PngSize(byte[] d) => d.Length >= 24 && ClipImage.Sniff(d) == MimePng
         ? ((d[16] << 24) | (d[17] << 16) | (d[18] << 8) | d[19], (d[20] << 24) | (d[21] << 16) | (d[22] << 8) | d[23])
         : (0, 0);
 }
