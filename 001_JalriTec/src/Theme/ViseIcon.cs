@@ -35,7 +35,7 @@ public class ViseIcon : Control
     /// <summary>
     /// Each name maps to a stroke path and a fill path; an empty string means none.
     /// </summary>
-    private static readonly Dictionary<string, (string?, string?)> Lib = new()
+    private static readonly Dictionary<string, (string? Stroke, string? Fill)> Lib = new()
     {
         ["phone"] = (B(7, 2.5, 10, 19, 2.5, 2.5) + " M10.8 18H13.2", ""),
         ["mirror"] = (B(7, 2.5, 10, 19, 2.5, 2.5) + " M10.8 18H13.2 " + B(9.8, 6, 4.4, 8.5, 1, 1), ""),
@@ -104,8 +104,8 @@ public class ViseIcon : Control
         // Unknown names return nulls without being cached, so nothing is drawn.
         if (!Lib.TryGetValue(name, out var s)) return (null, null);
         // Both entries must be non-null strings; an empty string means no geometry.
-        g = (s.Item1!.Length > 0 ? Geometry.Parse(s.Item1) : null,
-             s.Item2!.Length > 0 ? Geometry.Parse(s.Item2) : null);
+        g = (s.Stroke!.Length > 0 ? Geometry.Parse(s.Stroke) : null,
+             s.Fill!.Length > 0 ? Geometry.Parse(s.Fill) : null);
         Cache[name] = g;
         return g;
     }

@@ -235,7 +235,7 @@ public sealed class V4l2LoopbackCamera : IVirtualCamera
         // modinfo is the fallback when the module tree is missing or cannot be read. Only the
         // first modinfo that exists is asked.
         foreach (var exe in new[] { "/usr/sbin/modinfo", "/sbin/modinfo" })
-            if (File.Exists(exe)) return Run(exe, "-n", "v4l2loopback").Item1 == 0;
+            if (File.Exists(exe)) return Run(exe, "-n", "v4l2loopback").Code == 0;
         return false;
     }
 
