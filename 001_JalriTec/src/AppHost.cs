@@ -766,7 +766,7 @@ public sealed partial class AppHost : IDisposable
     /// <summary>„Dateien senden …“: öffnet sofort den Auswahldialog.</summary>
     public async Task PickAndSendFilesAsync(Avalonia.Controls.Window owner)
     {
-        var provider = ((TopLevel)owner).StorageProvider;
+        var provider = owner.StorageProvider;
         var picked = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Dateien aufs Handy senden",

@@ -213,7 +213,7 @@ public sealed class PhoneFilesManager
 	public async Task SaveAsAsync(Item it, Window owner)
 	{
 		// The destination is picked before fetching, so cancelling the picker downloads nothing.
-		var provider = ((TopLevel)owner).StorageProvider;
+		var provider = owner.StorageProvider;
 		var dest = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
 		{
 			Title = "Datei vom Handy speichern",
@@ -261,9 +261,8 @@ public sealed class PhoneFilesManager
 	{
 		try
 		{
-			var platform = _host.Platform;
 			var path = await EnsureCachedAsync(it, top);
-			platform.OpenPath(path);
+			_host.Platform.OpenPath(path);
 		}
 		catch (Exception e)
 		{
