@@ -363,8 +363,8 @@ public sealed partial class AppHost : IDisposable
             if (!wantImage || !hasImage) return new ClipSnapshot(false, null, null, null);
 
             // Stammt der Inhalt aus diesem Prozess, ist er schon bekannt.
-            using (var _ign = await cb.TryGetInProcessDataAsync())
-            if (_ign is not null)
+            using (var inProcess = await cb.TryGetInProcessDataAsync())
+            if (inProcess is not null)
                 return new ClipSnapshot(false, null, null, null, Unchanged: true);
 
             string? stamp = null;
