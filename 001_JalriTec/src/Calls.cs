@@ -142,12 +142,12 @@ public sealed class CallManager : IDisposable
     {
         var s = _session;
         // Wiedergabe am PC, solange ein am PC geführter Anruf läuft
-        bool should = s is { IsAlive: true } && CanAudio && calls.Any(c => c.AudioOnPc && c.Live);
+        bool shouldPlay = s is { IsAlive: true } && CanAudio && calls.Any(c => c.AudioOnPc && c.Live);
         // Mikrofon erst, wenn ein solcher Anruf angenommen (aktiv) ist
-        bool shouldAudio = should && calls.Any(c => c.AudioOnPc && c.State == "active");
+        bool shouldCapture = shouldPlay && calls.Any(c => c.AudioOnPc && c.State == "active");
         // _muted is volatile because the capture callback reads it on another thread.
         _muted = calls.Any(c => c.Muted); // stumm: Mikrofon an der Quelle verwerfen, Verbindung bleibt
-        if (should && _playback == null)
+        if (shouldPlay && _playback == null)
         {
             // The buffer is cleared before new playback so frames from an earlier call are not
             // played.
@@ -155,9 +155,9 @@ public sealed class CallManager : IDisposable
             try { _playback = _host.Platform.CreateCallPlayback(); _playback.Start(_jitter.Pull); AudioNote = _host.Platform.EchoCancelInfo; }
             catch (Exception ex) { _playback?.Dispose(); _playback = null; AudioNote = "Lautsprecher nicht verfügbar: " + ex.Message; }
         }
-        else if (!should && _playback != null) { _playback.Dispose(); _playback = null; AudioNote = ""; }
+        else if (!shouldPlay && _playback != null) { _playback.Dispose(); _playback = null; AudioNote = ""; }
 
-        if (shouldAudio && _capture == null && s != null)
+        if (shouldCapture && _capture == null && s != null)
             try
             {
                 // The audio config is sent before the first captured frame goes out.
@@ -173,7 +173,7 @@ public sealed class CallManager : IDisposable
                 _capture.Start(f => { session.SendCallAudio(_muted ? new byte[f.Length] : f); Interlocked.Increment(ref FramesUp); });
             }
             catch (Exception ex) { _capture?.Dispose(); _capture = null; AudioNote = "Mikrofon nicht verfügbar: " + ex.Message; }
-        else if (!shouldAudio && _capture != null) { _capture.Dispose(); _capture = null; }
+        else if (!shouldCapture && _capture != null) { _capture.Dispose(); _capture = null; }
     }
 
     // Anrufbefehle: Ergebnis nicht anzeigen, der Anruflisten-Spiegel aktualisiert die Oberfläche selbst
