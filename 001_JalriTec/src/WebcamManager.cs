@@ -74,13 +74,13 @@ public sealed class WebcamManager : IDisposable
     /// <summary>Whether the platform has a virtual camera we can write to.</summary>
     public bool Supported => _host.Platform.WebcamSupported;
 
-    private Settings S => _host.Settings.Value;
+    private Settings Settings => _host.Settings.Value;
 
     /// <summary>Front only when chosen, back otherwise.</summary>
-    public string Facing => S.WebcamFacing == "front" ? "front" : "back";
+    public string Facing => Settings.WebcamFacing == "front" ? "front" : "back";
 
     /// <summary>720 or 1080.</summary>
-    public int OutHeight => S.WebcamHeight >= 1080 ? 1080 : 720;
+    public int OutHeight => Settings.WebcamHeight >= 1080 ? 1080 : 720;
     /// <summary>
     /// Always 16:9: 720 gives 1280 and 1080 gives 1920.
     /// </summary>
@@ -89,7 +89,7 @@ public sealed class WebcamManager : IDisposable
     /// <summary>
     /// Any stored value outside 0..2 is taken as the nearest end, so 5 counts as 2.
     /// </summary>
-    public int Quality => Math.Clamp(S.WebcamQuality, 0, 2);
+    public int Quality => Math.Clamp(Settings.WebcamQuality, 0, 2);
 
     /// <summary>
     /// Bits per second the phone's encoder should aim for: 720p 2, 4, 8 Mbit and
@@ -389,7 +389,7 @@ public sealed class WebcamManager : IDisposable
         return true;
     }
 
-    private void Set(Phase s, string message) { State = s; Message = message; Changed?.Invoke(); }
+    private void Set(Phase phase, string message) { State = phase; Message = message; Changed?.Invoke(); }
     /// <summary>
     /// Posts and returns at once; the action runs later on the UI thread.
     /// </summary>
