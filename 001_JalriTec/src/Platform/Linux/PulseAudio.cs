@@ -25,7 +25,7 @@ internal sealed class PulseStream : IDisposable
     [DllImport(Lib)] private static extern void pa_simple_free(nint s);
     [DllImport("libpulse.so.0")] private static extern nint pa_strerror(int error);
 
-    private nint _s;
+    private nint _handle;
 
     /// <summary>Öffnet einen Strom; bufferBytes ist die Pufferlänge (Wiedergabe) bzw. Blockgröße (Aufnahme).</summary>
     public PulseStream(bool record, string name, int rate, int channels, int bufferBytes)
@@ -34,14 +34,14 @@ internal sealed class PulseStream : IDisposable
         // uint.MaxValue lässt PulseAudio den Wert wählen.
         var attr = new BufferAttr { MaxLength = uint.MaxValue, TLength = record ? uint.MaxValue : (uint)bufferBytes,
             PreBuf = uint.MaxValue, MinReq = uint.MaxValue, FragSize = record ? (uint)bufferBytes : uint.MaxValue };
-        _s = pa_simple_new(null, "JalriTec", record ? Record : Playback, null, name, ref ss, 0, ref attr, out var err);
-        if (_s == 0) throw new IOException("PulseAudio: " + Marshal.PtrToStringUTF8(pa_strerror(err)));
+        _handle = pa_simple_new(null, "JalriTec", record ? Record : Playback, null, name, ref ss, 0, ref attr, out var err);
+        if (_handle == 0) throw new IOException("PulseAudio: " + Marshal.PtrToStringUTF8(pa_strerror(err)));
     }
 
     public void Write(byte[] data)
     {
         lock (this)
-            if (_s != 0 && pa_simple_write(_s, data, (nuint)data.Length, out var err) < 0)
+            if (_handle != 0 && pa_simple_write(_handle, data, (nuint)data.Length, out var err) < 0)
                 throw new IOException("PulseAudio: " + Marshal.PtrToStringUTF8(pa_strerror(err)));
     }
 
@@ -49,12 +49,12 @@ internal sealed class PulseStream : IDisposable
     {
         var buf = new byte[bytes];
         lock (this)
-            if (_s != 0 && pa_simple_read(_s, buf, (nuint)bytes, out var err) < 0)
+            if (_handle != 0 && pa_simple_read(_handle, buf, (nuint)bytes, out var err) < 0)
                 throw new IOException("PulseAudio: " + Marshal.PtrToStringUTF8(pa_strerror(err)));
         return buf;
     }
 
-    public void Dispose() { lock (this) { if (_s != 0) pa_simple_free(_s); _s = 0; } }
+    public void Dispose() { lock (this) { if (_handle != 0) pa_simple_free(_handle); _handle = 0; } }
 }
 
 /// <summary>Ausgabe für Ton vom Handy und Klingelton.</summary>
