@@ -38,10 +38,10 @@ public sealed class VisePalette
         if (!OperatingSystem.IsLinux()) return p;
         var envDir = Environment.GetEnvironmentVariable("VISEOS_THEME_DIR");
         // An empty VISEOS_THEME_DIR counts as unset.
-        var baseDir = envDir is { Length: > 0 } ? Path.Combine(envDir, "gtk-3.0", "palette.css") : DeskPalette;
+        var paletteFile = envDir is { Length: > 0 } ? Path.Combine(envDir, "gtk-3.0", "palette.css") : DeskPalette;
         try
         {
-            if (File.Exists(baseDir)) { p.ReadCss(File.ReadAllText(baseDir), true); p.Source = baseDir; }
+            if (File.Exists(paletteFile)) { p.ReadCss(File.ReadAllText(paletteFile), true); p.Source = paletteFile; }
             var cfg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             var gtk = Path.Combine(cfg is { Length: > 0 } ? cfg : Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config"),
