@@ -41,11 +41,11 @@ public sealed class NmHotspot : IHotspotConnector, IDisposable
     {
         var all = w.WriteDictionaryStart();
         w.WriteDictionaryEntryStart(); w.WriteString("connection");
-        var c = w.WriteDictionaryStart();
+        var connection = w.WriteDictionaryStart();
         w.WriteDictionaryEntryStart(); w.WriteString("id"); w.WriteVariantString(Prefix + info.Ssid);
         w.WriteDictionaryEntryStart(); w.WriteString("type"); w.WriteVariantString("802-11-wireless");
         w.WriteDictionaryEntryStart(); w.WriteString("autoconnect"); w.WriteVariantBool(false);
-        w.WriteDictionaryEnd(c);
+        w.WriteDictionaryEnd(connection);
         w.WriteDictionaryEntryStart(); w.WriteString("802-11-wireless");
         var wifi = w.WriteDictionaryStart();
         w.WriteDictionaryEntryStart(); w.WriteString("ssid"); w.WriteVariant(VariantValue.Array(System.Text.Encoding.UTF8.GetBytes(info.Ssid)));
