@@ -3,7 +3,7 @@ using JalriTec.Platform;
 using JalriTec.Video;
 
 // One headless webcam session from the command line.
-// Started with: dotnet run --project Jalritec.Desktop -- --webcam-selftest ADDR:PORT CODE [--raw-out FILE] [--seconds N] [--switch] [--height 720|1080] [--rotate-at DEG]
+// Started with: dotnet run --project 001_JalriTec -- --webcam-selftest ADDR:PORT CODE [--raw-out FILE] [--seconds N] [--switch] [--height 720|1080] [--rotate-at DEG]
 namespace JalriTec;
 
 /// <summary>
