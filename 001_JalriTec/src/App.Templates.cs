@@ -24,9 +24,9 @@ namespace JalriTec;
 public partial class App : Application
 {
     private static readonly IControlTemplate HudButtonTemplate =
-        new FuncControlTemplate((_, scope) => (Control)XamlClosure_1.Build_82(new TemplateContext(scope)));
+        new FuncControlTemplate((_, scope) => (Control)TemplateBuilders.BuildHudButton(new TemplateContext(scope)));
     private static readonly IControlTemplate ToggleSwitchTemplate =
-        new FuncControlTemplate((_, scope) => (Control)XamlClosure_1.Build_83(new TemplateContext(scope)));
+        new FuncControlTemplate((_, scope) => (Control)TemplateBuilders.BuildToggleSwitch(new TemplateContext(scope)));
 
     /// <summary>What a builder fills: its root and the template's name scope for the PART_ parts.</summary>
     private sealed class TemplateContext(INameScope scope) : IServiceProvider
@@ -36,7 +36,7 @@ public partial class App : Application
         public object? GetService(Type serviceType) => serviceType == typeof(INameScope) ? AvaloniaNameScope : null;
     }
 
-    private partial class XamlClosure_1
+    private partial class TemplateBuilders
     {
         private static TemplateContext CreateContext(IServiceProvider serviceProvider) => (TemplateContext)serviceProvider;
 
@@ -44,7 +44,7 @@ public partial class App : Application
         /// The frame takes its background and border brush from the templated control, so setting
         /// them on the control restyles the frame.
         /// </summary>
-        public static object Build_82(IServiceProvider serviceProvider)
+        public static object BuildHudButton(IServiceProvider serviceProvider)
         {
             var context = CreateContext(serviceProvider);
             var frame = new ViseFrame();
@@ -81,7 +81,7 @@ public partial class App : Application
         /// 300-wide row with a 40-wide stripe gives the label column 260, of which 10 goes to the
         /// label's right margin.
         /// </summary>
-        public static object Build_83(IServiceProvider serviceProvider)
+        public static object BuildToggleSwitch(IServiceProvider serviceProvider)
         {
             var context = CreateContext(serviceProvider);
             var grid = new Grid();
