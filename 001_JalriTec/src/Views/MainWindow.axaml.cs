@@ -372,6 +372,6 @@ public partial class MainWindow : Window
             life.Shutdown();
     }
 
-    private T F<T>(string name) where T : Control =>
+    private T FindRequired<T>(string name) where T : Control =>
         this.FindControl<T>(name) ?? throw new InvalidOperationException(name);
 }

@@ -41,24 +41,24 @@ public class SmsWindow : Window
         _host = host;
         AvaloniaXamlLoader.Load(this);
 
-        ThreadList = this.C<ListBox>("ThreadList");
-        MessageList = this.C<StackPanel>("MessageList");
-        MessageScroll = this.C<ScrollViewer>("MessageScroll");
-        ThreadTitle = this.C<TextBlock>("ThreadTitle");
-        ThreadsInfo = this.C<TextBlock>("ThreadsInfo");
-        SendStatus = this.C<TextBlock>("SendStatus");
-        ToBox = this.C<TextBox>("ToBox");
-        ComposeBox = this.C<TextBox>("ComposeBox");
-        SendButton = this.C<Button>("SendButton");
-        CallButton = this.C<Button>("CallButton");
+        ThreadList = this.FindRequired<ListBox>("ThreadList");
+        MessageList = this.FindRequired<StackPanel>("MessageList");
+        MessageScroll = this.FindRequired<ScrollViewer>("MessageScroll");
+        ThreadTitle = this.FindRequired<TextBlock>("ThreadTitle");
+        ThreadsInfo = this.FindRequired<TextBlock>("ThreadsInfo");
+        SendStatus = this.FindRequired<TextBlock>("SendStatus");
+        ToBox = this.FindRequired<TextBox>("ToBox");
+        ComposeBox = this.FindRequired<TextBox>("ComposeBox");
+        SendButton = this.FindRequired<Button>("SendButton");
+        CallButton = this.FindRequired<Button>("CallButton");
 
         CallButton.Click += async (_, _) =>
         {
             if (_current?.Address is { Length: > 0 } number)
                 await _host.Calls.DialAsync(number);
         };
-        this.C<Button>("NewButton").Click += (_, _) => StartNew();
-        this.C<Button>("RefreshButton").Click += async (_, _) => await LoadThreadsAsync();
+        this.FindRequired<Button>("NewButton").Click += (_, _) => StartNew();
+        this.FindRequired<Button>("RefreshButton").Click += async (_, _) => await LoadThreadsAsync();
         ThreadList.SelectionChanged += async (_, _) =>
         {
             if (ThreadList.SelectedItem is ListBoxItem { Tag: SmsThread t })
@@ -339,7 +339,7 @@ public class SmsWindow : Window
         base.OnClosed(e);
     }
 
-    private T C<T>(string name) where T : Control
+    private T FindRequired<T>(string name) where T : Control
     {
         // Throws with the control name if it is missing from the markup, so the fault shows up at
         // construction.
