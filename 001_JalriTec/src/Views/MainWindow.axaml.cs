@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         }
         // Runs on every render, even when tiles are kept, so progress and state change without
         // rebuilding the tiles.
-        foreach (var (it, t) in _tiles) UpdateTile(it, t.Tile, t.Preview);
+        foreach (var (it, t) in _tiles) UpdateTile(it, t.Tile, t.State);
     }
 
     private (Border Tile, TextBlock State) BuildTile(PhoneFilesManager.Item it)

@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     /// </summary>
     public MainWindow() : this(AppHost.Current) { }
 
-    private readonly Dictionary<PhoneFilesManager.Item, (Border Tile, TextBlock Preview)> _tiles = new();
+    private readonly Dictionary<PhoneFilesManager.Item, (Border Tile, TextBlock State)> _tiles = new();
 
     public MainWindow(AppHost host)
     {
