@@ -32,7 +32,7 @@ public sealed class WebcamWindow : Window
     private WriteableBitmap? _bitmap;
     private bool _updating;
     private DispatcherTimer? _zoomTimer;
-    private WebcamManager W => _host.Webcam;
+    private WebcamManager Webcam => _host.Webcam;
 
     public WebcamWindow(AppHost host)
     {
@@ -70,14 +70,14 @@ public sealed class WebcamWindow : Window
         {
             var p = e.GetPosition(_previewHost);
             var b = _previewHost.Bounds;
-            var aspect = (double)W.OutWidth / W.OutHeight;
+            var aspect = (double)Webcam.OutWidth / Webcam.OutHeight;
             var width = Math.Min(b.Width, b.Height * aspect);
             var height = width / aspect;
             var left = (b.Width - width) / 2;
             var top = (b.Height - height) / 2;
             var x = (p.X - left) / width;
             var y = (p.Y - top) / height;
-            if (x >= 0 && x <= 1 && y >= 0 && y <= 1 && W.FocusAt(x, y)) _info.Text = "Stelle scharf …";
+            if (x >= 0 && x <= 1 && y >= 0 && y <= 1 && Webcam.FocusAt(x, y)) _info.Text = "Stelle scharf …";
         };
 
         _status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13 };
@@ -88,14 +88,14 @@ public sealed class WebcamWindow : Window
         {
             // The button stops a working camera. In the error state, or when inactive, it retries
             // instead.
-            if (W.Active && W.State != WebcamManager.Phase.Error) W.Stop(); else await W.RetryAsync();
+            if (Webcam.Active && Webcam.State != WebcamManager.Phase.Error) Webcam.Stop(); else await Webcam.RetryAsync();
         };
 
         _driverText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12 };
         _assistantButton = new Button { Classes = { "hud" }, Content = "Treiber-Assistent öffnen" };
         _assistantButton.Click += (_, _) =>
         {
-            if (!W.OpenDriverAssistant())
+            if (!Webcam.OpenDriverAssistant())
                 _driverText.Text = "Der Treiber-Assistent fehlt (nur ViseOS Desk). Sonst im Terminal: sudo apt install v4l2loopback-dkms (ab Version 0.13; bei Debian 12 aus bookworm-backports).";
         };
         _loadButton = new Button { Classes = { "hud" }, Content = "Treiber laden", Margin = new Thickness(8, 0, 0, 0) };
@@ -103,11 +103,11 @@ public sealed class WebcamWindow : Window
         {
             // Disabled while loading so repeated clicks cannot start overlapping loads.
             _loadButton.IsEnabled = false;
-            await W.LoadDriverAsync();
+            await Webcam.LoadDriverAsync();
             _loadButton.IsEnabled = true;
         };
         var refreshButton = new Button { Classes = { "hud" }, Content = "Erneut prüfen", Margin = new Thickness(8, 0, 0, 0) };
-        refreshButton.Click += (_, _) => W.RefreshDriver();
+        refreshButton.Click += (_, _) => Webcam.RefreshDriver();
         var assistant = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         assistant.Children.Add(_assistantButton);
         assistant.Children.Add(_loadButton);
@@ -124,16 +124,16 @@ public sealed class WebcamWindow : Window
         _quality = Combo("Niedrig (spart WLAN)", "Mittel", "Hoch");
         // Refresh sets these controls in code, which raises the same events. The _updating guard
         // keeps those programmatic changes from being sent back to the phone.
-        _facing.SelectionChanged += (_, _) => { if (!_updating) W.SetFacing(_facing.SelectedIndex == 1 ? "front" : "back"); };
-        _resolution.SelectionChanged += async (_, _) => { if (!_updating) await W.SetResolutionAsync(_resolution.SelectedIndex == 1 ? 1080 : 720); };
-        _quality.SelectionChanged += (_, _) => { if (!_updating) W.SetQuality(_quality.SelectedIndex); };
+        _facing.SelectionChanged += (_, _) => { if (!_updating) Webcam.SetFacing(_facing.SelectedIndex == 1 ? "front" : "back"); };
+        _resolution.SelectionChanged += async (_, _) => { if (!_updating) await Webcam.SetResolutionAsync(_resolution.SelectedIndex == 1 ? 1080 : 720); };
+        _quality.SelectionChanged += (_, _) => { if (!_updating) Webcam.SetQuality(_quality.SelectedIndex); };
         _zoom = new Slider { Minimum = 1, Maximum = 1, Value = 1, Margin = new Thickness(10, 0) };
         // PropertyChanged fires for every property, so only changes to Value schedule a zoom.
         _zoom.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && !_updating) ScheduleZoom(); };
         _torch = new ToggleSwitch { OnContent = "", OffContent = "", MinWidth = 0 };
-        _torch.IsCheckedChanged += (_, _) => { if (!_updating) W.SetTorch(_torch.IsChecked == true); };
+        _torch.IsCheckedChanged += (_, _) => { if (!_updating) Webcam.SetTorch(_torch.IsChecked == true); };
         _focusButton = new Button { Classes = { "hud", "small" }, Content = "Scharfstellen" };
-        _focusButton.Click += (_, _) => W.FocusAuto();
+        _focusButton.Click += (_, _) => Webcam.FocusAuto();
 
         var settings = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"), Margin = new Thickness(0, 4, 0, 0) };
         void Row(int r, string label, Control c)
@@ -172,15 +172,15 @@ public sealed class WebcamWindow : Window
         Content = new ScrollViewer { Content = root };
 
         _host.Changed += Refresh;
-        W.Changed += Refresh;
-        W.PreviewReady += OnPreview;
+        Webcam.Changed += Refresh;
+        Webcam.PreviewReady += OnPreview;
         // Unsubscribing on close keeps the manager and host from calling into a closed window.
-        Closed += (_, _) => { _host.Changed -= Refresh; W.Changed -= Refresh; W.PreviewReady -= OnPreview; };
+        Closed += (_, _) => { _host.Changed -= Refresh; Webcam.Changed -= Refresh; Webcam.PreviewReady -= OnPreview; };
         // While the camera is active, this refreshes once per second so that fps, bitrate and
         // rotation stay current.
-        var tick = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => { if (W.Active) Refresh(); });
+        var tick = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => { if (Webcam.Active) Refresh(); });
         // The driver is checked again on open, before the first refresh shows its state.
-        Opened += (_, _) => { W.RefreshDriver(); Refresh(); tick.Start(); };
+        Opened += (_, _) => { Webcam.RefreshDriver(); Refresh(); tick.Start(); };
         Closed += (_, _) => tick.Stop();
     }
 
@@ -207,7 +207,7 @@ public sealed class WebcamWindow : Window
         _zoomTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(120), DispatcherPriority.Background, (_, _) =>
         {
             _zoomTimer!.Stop();
-            W.SetZoom(_zoom.Value);
+            Webcam.SetZoom(_zoom.Value);
         });
         _zoomTimer.Stop();
         _zoomTimer.Start();
@@ -221,7 +221,7 @@ public sealed class WebcamWindow : Window
     {
         Dispatcher.UIThread.Post(() =>
         {
-            var rows = W.PreviewRows;
+            var rows = Webcam.PreviewRows;
             if (rows <= 0) return;
             // The bitmap is always 640 px wide in BGRA. It is recreated only when the row count
             // changes, so CopyPreview must write rows that fit this layout at the given stride.
@@ -232,7 +232,7 @@ public sealed class WebcamWindow : Window
                 _preview.Source = _bitmap;
             }
             using (var fb = _bitmap.Lock())
-                W.CopyPreview(fb.Address, fb.RowBytes);
+                Webcam.CopyPreview(fb.Address, fb.RowBytes);
             // The pixels changed in place inside the same bitmap, so the Image is told to redraw.
             _preview.InvalidateVisual();
         }, DispatcherPriority.Render);
@@ -245,7 +245,7 @@ public sealed class WebcamWindow : Window
         _updating = true;
         try
         {
-        var w = W;
+        var w = Webcam;
         var session = _host.Session;
         var driver = w.Driver;
         _driverCard.IsVisible = w.Supported && !driver.Ready && driver.Message.Length > 0;
