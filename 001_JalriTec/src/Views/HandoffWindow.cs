@@ -89,8 +89,8 @@ public sealed class HandoffWindow : Window
             else if (e.Key == Key.Escape) Close();
         };
 
-        var send1 = new Button { Content = "Am Handy öffnen", Classes = { "hud", "filled" } };
-        send1.Click += (_, _) => Send();
+        var sendButton = new Button { Content = "Am Handy öffnen", Classes = { "hud", "filled" } };
+        sendButton.Click += (_, _) => Send();
         var cancel = new Button { Content = "Abbrechen", Classes = { "hud" }, Margin = new Thickness(0, 0, 8, 0) };
         cancel.Click += (_, _) => Close();
 
@@ -105,7 +105,7 @@ public sealed class HandoffWindow : Window
                 _box,
                 _hint,
                 new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
-                    Children = { cancel, send1 } },
+                    Children = { cancel, sendButton } },
             },
         };
     }

@@ -43,8 +43,8 @@ public sealed class ReplyWindow : Window
             if (e.Key == Key.Enter) { e.Handled = true; Send(); }
             else if (e.Key == Key.Escape) Close();
         };
-        var send1 = new Button { Content = "Senden", Classes = { "hud", "filled" } };
-        send1.Click += (_, _) => Send();
+        var sendButton = new Button { Content = "Senden", Classes = { "hud", "filled" } };
+        sendButton.Click += (_, _) => Send();
         var cancel = new Button { Content = "Abbrechen", Classes = { "hud" }, Margin = new Thickness(0, 0, 8, 0) };
         cancel.Click += (_, _) => Close();
 
@@ -59,7 +59,7 @@ public sealed class ReplyWindow : Window
                 new TextBlock { Text = quoted, Classes = { "dim" }, FontStyle = FontStyle.Italic, MaxLines = 6, TextTrimming = TextTrimming.CharacterEllipsis },
                 _box,
                 new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
-                    Children = { cancel, send1 } },
+                    Children = { cancel, sendButton } },
             },
         };
     }
