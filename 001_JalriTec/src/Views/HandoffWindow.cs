@@ -121,7 +121,7 @@ public sealed class HandoffWindow : Window
             url = "https://" + raw;
         // On failure the window stays open and the hint is replaced by the error. If the "Danger"
         // resource is missing or is not a brush, the hint falls back to OrangeRed.
-        if (url is null) { _hint.Text = "Bitte einen http- oder https-Link eingeben (z. B. https://beispiel.example)."; _hint.Foreground = (IBrush)(this.TryFindResource("Danger", ActualThemeVariant, out var d) && d is IBrush b ? b : Brushes.OrangeRed); return; }
+        if (url is null) { _hint.Text = "Bitte einen http- oder https-Link eingeben (z. B. https://beispiel.example)."; _hint.Foreground = this.TryFindResource("Danger", ActualThemeVariant, out var d) && d is IBrush b ? b : Brushes.OrangeRed; return; }
         // Sending happens before Close. Close raises Closed, which frees the single-window slot.
         _send(url);
         Close();
