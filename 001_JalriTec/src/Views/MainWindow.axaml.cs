@@ -122,7 +122,7 @@ public partial class MainWindow : Window
     /// <summary>Über das USB-Tethering: findet das Gegenüber von selbst. Mit eingegebenem Code wird direkt gekoppelt.</summary>
     private async Task UsbAsync()
     {
-        var usb = ConnectionManager.Format(ConnectionManager.UsbHost, 8787);
+        var usb = ConnectionManager.Format(ConnectionManager.UsbHost, Protocol.DefaultPort);
         // Any six characters lead straight to pairing. PairAsync then checks that they are all
         // digits.
         if ((CodeBox.Text ?? "").Trim().Length == 6) { await PairAsync(usb); return; }

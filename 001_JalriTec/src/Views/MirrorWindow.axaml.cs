@@ -386,7 +386,7 @@ public class MirrorWindow : Window
             // The capture keeps moves and the release coming to ScreenHost even when the pointer
             // leaves it, so the gesture is always ended.
             e.Pointer.Capture(ScreenHost);
-            _link?.Touch(0, dx, dy, 1f);
+            _link?.Touch(Protocol.TouchDown, dx, dy, 1f);
         }
         else if (pt.Properties.IsRightButtonPressed)
         {
@@ -397,7 +397,7 @@ public class MirrorWindow : Window
     private void OnPointerMoved(object? sender, PointerEventArgs e)
     {
         if (!_touching || !Map(e.GetPosition(ScreenHost), out float dx, out float dy)) return;
-        _link?.Touch(2, dx, dy, 1f);
+        _link?.Touch(Protocol.TouchMove, dx, dy, 1f);
     }
 
     private void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
@@ -408,9 +408,9 @@ public class MirrorWindow : Window
         // A release over the image finishes the gesture at that point. Otherwise the gesture is
         // cancelled rather than ended at a position that does not map.
         if (Map(e.GetPosition(ScreenHost), out float dx, out float dy))
-            _link?.Touch(1, dx, dy, 0f);
+            _link?.Touch(Protocol.TouchUp, dx, dy, 0f);
         else
-            _link?.Touch(3, 0, 0, 0f); // außerhalb → Geste abbrechen
+            _link?.Touch(Protocol.TouchCancel, 0, 0, 0f); // außerhalb → Geste abbrechen
     }
 
     private void OnWheel(object? sender, PointerWheelEventArgs e)
@@ -441,8 +441,8 @@ public class MirrorWindow : Window
         int meta = AndroidKeys.Meta(e.KeyModifiers);
         // Each key-down sends two Key messages, 0 and then 1, with the same code and meta. This
         // window forwards no key-up.
-        _link.Key(0, code, meta);
-        _link.Key(1, code, meta);
+        _link.Key(Protocol.KeyDown, code, meta);
+        _link.Key(Protocol.KeyUp, code, meta);
         e.Handled = true;
     }
 

@@ -227,7 +227,7 @@ public sealed class WebcamWindow : Window
             // changes, so CopyPreview must write rows that fit this layout at the given stride.
             if (_bitmap is null || _bitmap.PixelSize.Height != rows)
             {
-                _bitmap = new WriteableBitmap(new PixelSize(640, rows), new Vector(96, 96),
+                _bitmap = new WriteableBitmap(new PixelSize(WebcamManager.PreviewWidth, rows), new Vector(96, 96),
                     Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Opaque);
                 _preview.Source = _bitmap;
             }
