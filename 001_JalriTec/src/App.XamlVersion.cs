@@ -99,16 +99,16 @@ public partial class App : Application
                 callsMenu.Items.Clear();
                 // Only live calls are listed, at most five. If there is no call log, the list is
                 // empty and the placeholder is shown.
-                var face = _host.CallLog != null
+                var liveCalls = _host.CallLog != null
                     ? _host.CallLog.Calls.Where(c => c.Live).Take(5).ToList()
                     : new System.Collections.Generic.List<CallInfo>();
-                if (face.Count == 0)
+                if (liveCalls.Count == 0)
                 {
                     callsMenu.Add(new NativeMenuItem(CompatStrings.G("noCalls")) { IsEnabled = false });
                 }
                 else
                 {
-                    foreach (var c in face)
+                    foreach (var c in liveCalls)
                     {
                         // The click handler keeps only the id, not the CallInfo object.
                         var id = c.Id;

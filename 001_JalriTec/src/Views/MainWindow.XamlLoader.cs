@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         public PhoneFilesManager.Item it;
         public ContextMenu menu;
 
-        internal void OnPointerEntered(object a, PointerEventArgs b)
+        internal void OnPointerEntered(object sender, PointerEventArgs e)
         {
             // Hover brushes are looked up on the window by name; leaving the tile sets both back
             // to transparent.
@@ -39,23 +39,23 @@ public partial class MainWindow : Window
             tile.Background = owner.Brush("AccentFill");
         }
 
-        internal void OnPointerExited(object a, PointerEventArgs b)
+        internal void OnPointerExited(object sender, PointerEventArgs e)
         {
             tile.BorderBrush = Brushes.Transparent;
             tile.Background = Brushes.Transparent;
         }
 
-        internal void OnPointerPressed(object a, PointerPressedEventArgs e)
+        internal void OnPointerPressed(object sender, PointerPressedEventArgs e)
         {
             owner.OnTilePressed(it, e);
         }
 
-        internal void OnPointerMoved(object a, PointerEventArgs e)
+        internal void OnPointerMoved(object sender, PointerEventArgs e)
         {
             owner.OnTileMoved(it, e);
         }
 
-        internal void OnPointerReleased(object a, PointerReleasedEventArgs b)
+        internal void OnPointerReleased(object sender, PointerReleasedEventArgs e)
         {
             // Release ends the press: the press state is stored on the window and shared by all
             // tiles, so any tile's release clears it.
@@ -65,19 +65,19 @@ public partial class MainWindow : Window
 
         internal MenuItem AddMenuItem(string header, Func<Task> run)
         {
-            MenuItem c = new MenuItem
+            MenuItem item = new MenuItem
             {
                 Header = header
             };
             // The action is awaited inside the click handler, so the menu does not wait for it to
             // finish.
-            c.Click += async delegate
+            item.Click += async delegate
             {
                 await run();
             };
             // Menu items appear in the order they are added.
-            menu.Items.Add(c);
-            return c;
+            menu.Items.Add(item);
+            return item;
         }
 
         internal Task OpenAsync()
