@@ -14,7 +14,8 @@ public sealed class LinkException : Exception
     public int Status { get; }
 
     /// <summary>
-    /// This can only be set when the exception is created.
+    /// This can only be set when the exception is created. Only StatusError sets this, so exceptions raised
+    /// elsewhere carry 0. ConnectAsync's v2 fallback filter depends on it.
     /// </summary>
     public int PhoneVersion { get; init; }
 

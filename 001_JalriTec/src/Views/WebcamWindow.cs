@@ -11,7 +11,7 @@ using JalriTec.Platform;
 
 namespace JalriTec.Views;
 
-/// <summary>Das Handy als Webcam (2.1): Vorschau, Einstellungen und der Treiber-Assistent.</summary>
+/// <summary>Das Handy als Webcam: Vorschau, Einstellungen und der Treiber-Assistent.</summary>
 public sealed class WebcamWindow : Window
 {
     private readonly AppHost _host;
